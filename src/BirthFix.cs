@@ -56,6 +56,7 @@ namespace ValsaNor
                     // still land here.
                     yield return new CodeInstruction(OpCodes.Ldarg_0) { labels = c.labels }; // this (Procreation)
                     yield return new CodeInstruction(OpCodes.Call, h);
+                    Plugin.Hits[original]++;
                     continue;
                 }
                 yield return c;

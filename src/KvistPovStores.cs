@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Numerics;
+using BigInteger = System.Numerics.BigInteger;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using HarmonyLib;

@@ -189,12 +189,14 @@ namespace ValsaNor
         /// <summary>Transpiler for SorterAI.Misplaced (kept by Apply only when Plugin.Hits reports exactly one rewrite).</summary>
         private static IEnumerable<CodeInstruction> TMisplaced(IEnumerable<CodeInstruction> ins, MethodBase original)
         {
-            // If Multi.Init can't be resolved, every instruction passes through unchanged.
-            var init = AccessTools.Method(typeof(WiresSystem.Multi), nameof(WiresSystem.Multi.Init));
-            var changed = AccessTools.Method(typeof(WiresSystem.Batch), nameof(WiresSystem.Batch.Changed));
+            // Each Enumerable.Where<Container>(source, predicate) call becomes Near, which takes the
+            // same arguments, so the neighbour list is built once per pass.
+            var near = AccessTools.Method(typeof(KvistResortFix), nameof(Near));
 
             foreach (var ci in ins)
-                if (init != null && ci.Calls(init)) { ci.opcode = OpCodes.Call; ci.operand = changed; yield return ci; yield return new CodeInstruction(OpCodes.Brtrue, ci.operand); }
+                if (ci.operand is MethodInfo m && m.DeclaringType == typeof(System.Linq.Enumerable) && m.Name == "Where"
+                    && m.GetParameters()[1].ParameterType == typeof(Func<Container, bool>))
+                { ci.operand = near; Plugin.Hits[original]++; yield return ci; }
                 else yield return ci;
         }
     }

@@ -2,9 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
 using Jotunn.Utils;
 using System;
 using System.Collections.Generic;
@@ -478,6 +475,15 @@ namespace ValsaNor
             return ci.opcode == OpCodes.Stloc_0 || ci.opcode == OpCodes.Stloc_1 ||
                    ci.opcode == OpCodes.Stloc_2 || ci.opcode == OpCodes.Stloc_3 ||
                    ci.opcode == OpCodes.Stloc || ci.opcode == OpCodes.Stloc_S;
+        }
+
+        /// <summary>
+        /// The local slot a ldloc or stloc form uses, so a store and the loads of that local give the
+        /// same number. Any other instruction, ldloca included (as in IsLd), gives -1.
+        /// </summary>
+        internal static int LocalIndex(CodeInstruction ci)
+        {
+            return IsLd(ci) || IsSt(ci) ? ci.LocalIndex() : -1;
         }
 
         /// <summary>
