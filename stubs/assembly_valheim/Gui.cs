@@ -238,14 +238,17 @@ public class MonoUpdaters : MonoBehaviour
 
 public static class MonoUpdatersExtra
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void CustomFixedUpdate(List<IMonoUpdater> container, float deltaTime, string profileScope)
     {
         foreach (var u in container.ToList()) u.CustomFixedUpdate(deltaTime);
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void CustomUpdate(List<IMonoUpdater> container, float deltaTime, string profileScope, float time)
     {
         foreach (var u in container.ToList()) u.CustomUpdate(deltaTime, time);
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void CustomLateUpdate(List<IMonoUpdater> container, float deltaTime, string profileScope)
     {
         foreach (var u in container.ToList()) u.CustomLateUpdate(deltaTime);
