@@ -39,6 +39,7 @@ public static class Host
         var main = new GameObject("_GameMain");
         main.AddComponent<ObjectDB>();
         main.AddComponent<MonoUpdaters>();
+        main.AddComponent<RandEventSystem>();
         main.AddComponent<Game>();
         var gui = new GameObject("_GameGui");
         gui.AddComponent<Console>();

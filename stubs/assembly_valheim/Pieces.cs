@@ -133,6 +133,19 @@ public class RandomEvent
     public string m_name = "";
 }
 
+/// <summary>Runs raids: the active one is confirmed again every update.</summary>
+public class RandEventSystem : MonoBehaviour
+{
+    public static RandEventSystem instance;
+    public RandomEvent m_activeEvent;
+
+    private void Awake() { instance = this; }
+    private void FixedUpdate() { SetActiveEvent(m_activeEvent); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetActiveEvent(RandomEvent ev) { m_activeEvent = ev; }
+}
+
 /// <summary>Takes items in, ferments them, and drops the result when tapped.</summary>
 public class Fermenter : MonoBehaviour
 {

@@ -34,7 +34,8 @@ namespace ValsaNor.Tests
             Assert.Contains("FrostResistantGliders = Glider_BackPack_Ygg", cfg);
             Assert.Contains("SkillBoardKey = K", cfg);
             var own = World.Log().Where(l => l.Contains(":  ValsaNor] ")).ToArray();
-            foreach (string fix in Fixes) Assert.Single(own, l => l.Contains("] " + fix + ": "));
+            foreach (string fix in Fixes)
+                Assert.Single(own, l => Regex.IsMatch(l, Regex.Escape("] " + fix + ": ") + "(applied|hooked|disabled|mod not|PoV not|NOT applied|skipped)"));
             foreach (string fix in new[] { "Carts: hammer removal", "Eggs: no roof needed", "Vanilla: births through walls" })
                 Assert.Contains(own, l => l.EndsWith("] " + fix + ": applied"));
         }
