@@ -103,6 +103,7 @@ namespace ValsaNor
                 if (ci.opcode == OpCodes.Call && ci.operand is MethodInfo && (MethodInfo)ci.operand == m) {
                     // Snow takes no argument, so the Type pushed for FindObjectsOfType(Type) is
                     // popped to keep the stack balanced.
+                    Plugin.Hits[original]++;
                     yield return new CodeInstruction(OpCodes.Pop);
                     yield return new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(KvistScanFix), "Snow"));
                 } else yield return ci;
@@ -137,7 +138,10 @@ namespace ValsaNor
             foreach (var ci in ins) {
                 // OfType has the same signature, so the call is swapped with no stack change.
                 if (ci.opcode == OpCodes.Call && ci.operand is MethodInfo && (MethodInfo)ci.operand == m)
+                {
+                    Plugin.Hits[original]++;
                     yield return new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(KvistScanFix), "OfType"));
+                }
                 else yield return ci;
             }
         }

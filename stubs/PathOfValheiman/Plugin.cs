@@ -59,3 +59,13 @@ namespace Valheiman.Api
         public static int FreePoints => PassiveTree.Tree.TotalPoints(Player.m_localPlayer) - SpentPoints;
     }
 }
+
+namespace PassiveTree
+{
+    /// <summary>The Any Soil node: the player plants crops and saplings outside their biome.</summary>
+    public static class AnyBiomePlanting
+    {
+        public const string Node = "AnySoil";
+        public static bool Has => Tree.Learnt(Player.m_localPlayer).Contains(Node);
+    }
+}

@@ -1,8 +1,10 @@
 using System.Linq;
 using GreydwarfSorter.Chests;
+using GreydwarfSorter.Farming;
 using GreydwarfSorter.Pieces;
 using GreydwarfSorter.Worker;
 using ItemDrawers.Game;
+using PassiveTree;
 using UnityEngine;
 using Xunit;
 using ItemData = ItemDrop.ItemData;
@@ -109,6 +111,100 @@ namespace ValsaNor.Tests
             Assert.True(ai.OfferSmelting());
             Assert.Equal(1, Count(kiln, "Wood"));
             Assert.Contains(World.Log(), l => l.EndsWith("Kvist: coal stock: applied (2 sites)"));
+        }
+            private static string FoodFor(SorterStation station, SorterAI ai, int cloudberries, int barley)
+        {
+            var lox = World.Spawn("Lox", station.transform.position, typeof(Character)).GetComponent<Character>();
+            var chest = Chest<Container>(station.transform.position, "food", Item("Cloudberry", cloudberries), Item("Barley", barley));
+            station.Chests.Add(chest);
+            string pick = ai.PlanFeeding(station, lox);
+            station.Chests.Remove(chest);
+            return pick;
+        }
+
+        [Fact]
+        public void FeedingKeepsTheReserveOfEveryFoodAndUsesTheMostFirst()
+        {
+            var ai = Kvist(new Vector3(1600, 0, 0), out var station);
+            station.Set(SorterStation.Num.SeedReserve, 10);
+            Assert.Equal("Barley", FoodFor(station, ai, cloudberries: 8, barley: 30));
+            var ai2 = Kvist(new Vector3(1650, 0, 0), out var station2);
+            Assert.Equal("Barley", FoodFor(station2, ai2, cloudberries: 25, barley: 40));
+        }
+
+        [Fact]
+        public void StationFetchLeavesTheSeedReserve()
+        {
+            var ai = Kvist(new Vector3(1800, 0, 0), out var station);
+            station.Set(SorterStation.Num.SeedReserve, 10);
+            var chest = Chest<Container>(new Vector3(1801, 0, 0), "farming", Item("Barley", 25));
+            station.Chests.Add(chest);
+            Assert.Equal(15, ai.StartFetch(chest, "Barley", 20));
+            Assert.Equal(10, Count(chest, "Barley"));
+            Assert.Equal(0, ai.StartFetch(chest, "Barley", 5));
+        }
+
+        [Fact]
+        public void RaidIsLoggedOncePerRaid()
+        {
+            var raids = RandEventSystem.instance;
+            var log = World.LogDuring(() =>
+            {
+                raids.SetActiveEvent(new RandomEvent { m_name = "army_eikthyr" });
+                for (int i = 0; i < 50; i++) Engine.Frame();
+                raids.SetActiveEvent(null);
+                Engine.Frame();
+                raids.SetActiveEvent(new RandomEvent { m_name = "army_theelder" });
+                Engine.Frame();
+                raids.SetActiveEvent(null);
+            });
+            Assert.Equal(new[] { "army_eikthyr", "army_theelder" },
+                log.Where(l => l.Contains("Raid started: ")).Select(l => l.Substring(l.IndexOf("Raid started: ") + 14).Split(',')[0]));
+        }
+
+        [Fact]
+        public void ScansFindNetworkedSnowAndThingsOnly()
+        {
+            var at = new Vector3(2000, 0, 0);
+            var prefab = new GameObject("snowpile");
+            prefab.transform.SetParent(Engine.PrefabRoot.transform, false);
+            prefab.AddComponent<ZNetView>();
+            new GameObject("snow").AddComponent<SnowDestruction>().transform.SetParent(prefab.transform, false);
+            ZNetScene.instance.AddPrefab(prefab);
+            var pile = Object.Instantiate(prefab, at + new Vector3(10, 0, 0), Quaternion.identity);
+            World.Spawn("snowdrift", at + new Vector3(2, 0, 0), typeof(SnowDestruction));
+            var ai = Kvist(at, out _);
+            Assert.Same(pile.GetComponentInChildren<SnowDestruction>(), ai.ScanSnow());
+            ZNetScene.instance.Destroy(pile);
+            Assert.Null(ai.ScanSnow());
+            var door = Chest<Container>(at + new Vector3(5, 0, 0), null);
+            World.Spawn("loose_door", at + new Vector3(1, 0, 0), typeof(Container));
+            Assert.Same(door, ai.UseFromAfar(typeof(Container), 20f));
+        }
+
+        [Fact]
+        public void AnySoilLetsKvistPlantOutsideTheBiome()
+        {
+            var player = Player.m_localPlayer;
+            var prefab = new GameObject("sapling_barley");
+            prefab.transform.SetParent(Engine.PrefabRoot.transform, false);
+            prefab.AddComponent<ZNetView>();
+            prefab.AddComponent<Piece>();
+            prefab.AddComponent<Plant>().m_biome = Heightmap.Biome.Plains;
+            ZNetScene.instance.AddPrefab(prefab);
+            var ai = Kvist(new Vector3(2200, 0, 0), out _);
+            ai.Carry.AddItem(Item("Barley", 2));
+            Assert.Empty(ai.OfferPlanting(Heightmap.Biome.Meadows));
+            player.m_customData["pt.level"] = "1";
+            try
+            {
+                Assert.True(Tree.Learn(player, AnyBiomePlanting.Node));
+                var piece = Assert.Single(ai.OfferPlanting(Heightmap.Biome.Meadows));
+                Assert.Equal(player.GetPlayerID(), piece.m_creator);
+                Assert.Equal((Heightmap.Biome)(-1), piece.GetComponent<Plant>().m_biome);
+                Assert.True(piece.GetComponent<ZNetView>().GetZDO().GetBool("pt_anybiome"));
+            }
+            finally { player.m_customData.Remove("pt.level"); player.m_customData.Remove("pt.nodes"); }
         }
     }
 }
