@@ -1,10 +1,13 @@
+using System.Collections.Generic;
 using System.Linq;
+using GreydwarfSorter.Categories;
 using GreydwarfSorter.Chests;
 using GreydwarfSorter.Farming;
 using GreydwarfSorter.Pieces;
 using GreydwarfSorter.Worker;
 using ItemDrawers.Game;
 using PassiveTree;
+using PassiveTree.RunicCraft;
 using UnityEngine;
 using Xunit;
 using ItemData = ItemDrop.ItemData;
@@ -205,6 +208,91 @@ namespace ValsaNor.Tests
                 Assert.True(piece.GetComponent<ZNetView>().GetZDO().GetBool("pt_anybiome"));
             }
             finally { player.m_customData.Remove("pt.level"); player.m_customData.Remove("pt.nodes"); }
+        }
+            [Fact]
+        public void ResortPicksTheChestHoldingTheMost()
+        {
+            var at = new Vector3(2400, 0, 0);
+            var ai = Kvist(at, out _);
+            var few = Chest<Container>(at + new Vector3(1, 0, 0), "ore_coal", Item("CopperOre", 10));
+            var most = Chest<Container>(at + new Vector3(2, 0, 0), "ore_coal", Item("CopperOre", 30));
+            Chest<Container>(at + new Vector3(3, 0, 0), "ore_coal", Item("CopperOre", 20));
+            Assert.True(ai.OfferResort(out var from, out var item, out var to));
+            Assert.Same(few, from);
+            Assert.Same(most, to);
+            Assert.Contains(World.Log(), l => l.EndsWith("Kvist: fast re-sort check: applied (5 checks, neighbour list)"));
+        }
+
+        [Fact]
+        public void LabelChangedDuringAPassIsSeenNextPass()
+        {
+            var at = new Vector3(2600, 0, 0);
+            var ai = Kvist(at, out _);
+            var free = Chest<Container>(at + new Vector3(2, 0, 0), ChestLabel.Free);
+            var second = Item("Wood", 5);
+            second.m_quality = 2;
+            ai.Carry.AddItem(Item("Wood", 10));
+            ai.Carry.AddItem(second);
+            Assert.Equal(10, ai.OfferSorting());
+            Assert.Equal("wood", ChestLabel.Get(free));
+            Assert.Equal(5, ai.OfferSorting());
+            Assert.Equal(15, Count(free, "Wood"));
+        }
+
+        [Fact]
+        public void PlantingSpotsKeepTheirDistances()
+        {
+            var at = new Vector3(2800, 0, 0);
+            var plant = World.Spawn("sapling_barley", at, typeof(Plant)).GetComponent<Plant>();
+            plant.m_growRadius = 2f;
+            FarmIndex.Add(plant);
+            FarmIndex.Add(World.Spawn("RaspberryBush", at + new Vector3(10, 0, 0), typeof(Pickable)).GetComponent<Pickable>());
+            var carrot = new Sapling { Prefab = "sapling_carrot", GrowRadius = 1f };
+            Assert.False(FarmIndex.HasSpace(carrot, at + new Vector3(1.9f, 0, 0)));
+            Assert.True(FarmIndex.HasSpace(carrot, at + new Vector3(2.1f, 0, 0)));
+            Assert.False(FarmIndex.HasSpace(carrot, at + new Vector3(11.4f, 0, 0)));
+            Assert.True(FarmIndex.HasSpace(carrot, at + new Vector3(11.6f, 0, 0)));
+            Assert.Contains(World.Log(), l => l.EndsWith("Kvist: fast planting spot check: applied"));
+        }
+
+        [Fact]
+        public void PovItemsGetTheirOwnCategories()
+        {
+            var ids = CategoryRegistry.Categories.Select(c => c.Id).ToList();
+            Assert.Equal(ids.IndexOf("valuables_boss") + 1, ids.IndexOf("pov_maps"));
+            Assert.Equal(new[] { "pov_runic_chest", "pov_scrolls", "pov_gems", "ore_coal", "metals_parts", "tools" },
+                new[] { "PT_RuneOfInsight", "PT_RuneOpenGate", "PT_GemUncut_Red", "PT_OreIridium", "PT_CorruptedAzuriteDust", "PT_RuneChisel" }
+                    .Select(p => CategoryRegistry.Of(p).Id));
+        }
+
+        [Fact]
+        public void FileCategoryWithAPovIdWins()
+        {
+            var parsed = CategoryYaml.Parse("- id: pov_maps\n  name: My Maps\n  area: Maps\n  items: [MyMap]\n");
+            Assert.Equal(new[] { "MyMap" }, Assert.Single(parsed, c => c.Id == "pov_maps").Items);
+            Assert.Contains(parsed, c => c.Id == "pov_gems");
+        }
+
+        [Fact]
+        public void RunicAnvilAndChestTakeDeliveriesIntoTheirStock()
+        {
+            var at = new Vector3(3000, 0, 0);
+            var ai = Kvist(at, out _);
+            var anvil = Chest<Container>(at + new Vector3(2, 0, 0), "pov_runic_anvil");
+            var stock = anvil.gameObject.AddComponent<Anvil.Store>();
+            stock.Commit(new Dictionary<string, long> { ["PT_GlyphFire"] = 12 }, "");
+            var chest = Chest<Container>(at + new Vector3(4, 0, 0), "pov_runic_chest");
+            var vault = chest.gameObject.AddComponent<RuneChest.Store>();
+            var warden = Item("PT_GlyphWarden", 1);
+            warden.m_shared.m_questItem = true;
+            ai.Carry.AddItem(Item("PT_GlyphFire", 20));
+            ai.Carry.AddItem(Item("PT_RuneOfInsight", 5));
+            ai.Carry.AddItem(warden);
+            ai.OfferSorting();
+            Assert.Equal(32, stock.Copy()["PT_GlyphFire"]);
+            Assert.Equal(5, (int)vault.Copy()["PT_RuneOfInsight"].Count);
+            Assert.Equal(0, anvil.GetInventory().NrOfItems() + chest.GetInventory().NrOfItems());
+            Assert.Same(warden, Assert.Single(ai.Carry.GetAllItems()));
         }
     }
 }
