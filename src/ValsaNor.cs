@@ -54,6 +54,7 @@ namespace ValsaNor
                 if (ci.Calls(limit))
                 {
                     yield return CodeInstruction.Call(typeof(DungeonVegvisirFix), nameof(Limit));
+                    Plugin.Hits[original]++;
                     Plugin.Log.LogInfo("Pins.Note: infinite vertical sense");
                 }
                 else yield return ci;
@@ -68,10 +69,13 @@ namespace ValsaNor
             {
                 if (ci.opcode == OpCodes.Ble)
                 {
-                    // Each ble in Reveal is swapped for a pop, so the jump it made on the height
-                    // comparison is never taken.
+                    // Each ble in Reveal is swapped for two pops (ble took two values), so the jump
+                    // it made on the height comparison is never taken. The branch's labels stay on
+                    // the first pop.
+                    yield return new CodeInstruction(OpCodes.Pop).MoveLabelsFrom(ci);
                     yield return new CodeInstruction(OpCodes.Pop);
                     again = true;
+                    Plugin.Hits[original]++;
                     Plugin.Log.LogInfo("HallsVegvisir.Reveal: flat distance only");
                     continue;
                 }
@@ -108,6 +112,7 @@ namespace ValsaNor
                 // counts as hidden.
                 yield return new CodeInstruction(OpCodes.Pop); // a condition is left on the stack
                 yield return new CodeInstruction(OpCodes.Ldc_I4_0);
+                Plugin.Hits[original]++;
                 Plugin.Log.LogInfo("UpdateOverlay: always hidden");
             }
         }

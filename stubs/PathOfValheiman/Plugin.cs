@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
+using UnityEngine;
 
 namespace PassiveTree
 {
@@ -24,6 +25,20 @@ namespace PassiveTree
         private void Awake()
         {
             H = new Harmony("treextr.pathofvalheiman");
+            H.Patch(AccessTools.Method(typeof(ZNetScene), "Awake"), postfix: new HarmonyMethod(typeof(Plugin), nameof(AddPrefabs)));
+            H.Patch(AccessTools.Method(typeof(Player), "RemovePiece"), prefix: new HarmonyMethod(typeof(ShipCrate.Remove), "Prefix"));
+            H.Patch(AccessTools.Method(typeof(Tameable), "SetName"), prefix: new HarmonyMethod(typeof(Companions), "SetNamePrefix"));
+            H.Patch(AccessTools.Method(typeof(Tameable), "GetHoverText"), postfix: new HarmonyMethod(typeof(Companions), "HoverPostfix"));
+        }
+
+        /// <summary>PoV's own items join the game's prefabs.</summary>
+        private static void AddPrefabs(ZNetScene __instance)
+        {
+            var crate = new GameObject(ShipCrate.CratePrefab);
+            crate.transform.SetParent(Engine.PrefabRoot.transform, false);
+            crate.AddComponent<ZNetView>();
+            crate.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$pt_portal_crate";
+            __instance.AddPrefab(crate);
         }
     }
 
