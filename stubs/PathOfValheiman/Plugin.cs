@@ -29,6 +29,12 @@ namespace PassiveTree
             H.Patch(AccessTools.Method(typeof(Player), "RemovePiece"), prefix: new HarmonyMethod(typeof(ShipCrate.Remove), "Prefix"));
             H.Patch(AccessTools.Method(typeof(Tameable), "SetName"), prefix: new HarmonyMethod(typeof(Companions), "SetNamePrefix"));
             H.Patch(AccessTools.Method(typeof(Tameable), "GetHoverText"), postfix: new HarmonyMethod(typeof(Companions), "HoverPostfix"));
+            H.Patch(AccessTools.Method(typeof(Inventory), "FindFreeStackItem"), prefix: new HarmonyMethod(typeof(StackRules), "FreeStackPrefix"));
+            foreach (string belt in new[] { "PT_BeltOfFeasts", "PT_BeltOfDraughts" })
+            {
+                Implicits.Register(belt, Implicits.Food, 1, 3);
+                Implicits.Register(belt, Implicits.Potion, 1, 3);
+            }
         }
 
         /// <summary>PoV's own items join the game's prefabs.</summary>

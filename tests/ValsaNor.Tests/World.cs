@@ -56,26 +56,58 @@ namespace ValsaNor.Tests
             return go;
         }
 
-        /// <summary>
-        /// Runs the host program in its own process, with only the named plug-ins in its folder and
-        /// the given config text; returns what it printed.
-        /// </summary>
-        public static string RunHost(string[] plugins, string cfg, string input = "")
+        /// <summary>Runs the host program to the end of its input; returns what it printed.</summary>
+        public static string RunHost(string[] plugins, string cfg)
+        {
+            using var host = new HostRun(plugins, cfg);
+            return host.Finish();
+        }
+        }
+
+    /// <summary>
+    /// The host program in its own process, with only the named plug-ins in its folder and the given
+    /// config text, read as it prints.
+    /// </summary>
+    public sealed class HostRun : IDisposable
+    {
+        public readonly string ConfigFile;
+        private readonly Process process;
+        private readonly List<string> lines = new List<string>();
+
+        public HostRun(string[] plugins, string cfg, string args = "")
         {
             string dir = Path.Combine(Path.GetTempPath(), "valsanor-tests", Guid.NewGuid().ToString("N"));
             string pluginDir = Path.Combine(dir, "plugins"), configDir = Path.Combine(dir, "config");
             Directory.CreateDirectory(pluginDir);
             Directory.CreateDirectory(configDir);
             foreach (string name in plugins) File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(pluginDir, name));
-            File.WriteAllText(Path.Combine(configDir, Plugin.Guid + ".cfg"), cfg);
-            var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Game.dll")}\" --plugins \"{pluginDir}\" --config \"{configDir}\"")
+            ConfigFile = Path.Combine(configDir, Plugin.Guid + ".cfg");
+            File.WriteAllText(ConfigFile, cfg);
+            var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Game.dll")}\" --plugins \"{pluginDir}\" --config \"{configDir}\" {args}")
             { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            using var p = Process.Start(psi);
-            p.StandardInput.Write(input);
-            p.StandardInput.Close();
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output;
+            process = Process.Start(psi);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+            process.BeginOutputReadLine();
         }
+
+        public string Output { get { lock (lines) return string.Join("\n", lines); } }
+
+        public bool WaitFor(string text, int seconds = 30)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!Output.Contains(text)) { if (clock.Elapsed.TotalSeconds > seconds) return false; System.Threading.Thread.Sleep(50); }
+            return true;
+        }
+
+        public void Type(string line) { process.StandardInput.WriteLine(line); process.StandardInput.Flush(); }
+
+        public string Finish()
+        {
+            process.StandardInput.Close();
+            process.WaitForExit();
+            return Output;
+        }
+
+        public void Dispose() { if (!process.HasExited) process.Kill(); process.Dispose(); }
     }
 }
