@@ -24,22 +24,26 @@ public class Humanoid : Character
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
 
-    /// <summary>Weapons go to the right hand, shields to the left; a two-handed weapon takes both.</summary>
+    /// <summary>
+    /// Shields go to the left hand, a two-handed weapon takes both. A one-handed weapon goes to the right
+    /// hand when it is free; otherwise it is a second weapon for the off-hand (the right-hand one itself
+    /// moves there).
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || !m_inventory.ContainsItem(item)) return false;
         var type = item.m_shared.m_itemType;
-        if (type == ItemDrop.ItemData.ItemType.Shield)
+        if (type == ItemDrop.ItemData.ItemType.Shield || (type == ItemDrop.ItemData.ItemType.OneHandedWeapon && m_rightItem != null))
         {
-            UnequipItem(m_leftItem, triggerEquipEffects);
+            if (m_rightItem == item) m_rightItem = null;
             if (m_rightItem != null && m_rightItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) UnequipItem(m_rightItem, triggerEquipEffects);
+            if (m_leftItem != item) UnequipItem(m_leftItem, triggerEquipEffects);
             m_leftItem = item;
         }
         else if (type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon)
         {
-            UnequipItem(m_rightItem, triggerEquipEffects);
-            if (type == ItemDrop.ItemData.ItemType.TwoHandedWeapon) UnequipItem(m_leftItem, triggerEquipEffects);
+            if (type == ItemDrop.ItemData.ItemType.TwoHandedWeapon) { UnequipItem(m_rightItem, triggerEquipEffects); UnequipItem(m_leftItem, triggerEquipEffects); }
             m_rightItem = item;
         }
         else return false;

@@ -113,6 +113,8 @@ public class InventoryElement
     public Vector2i Position { get; set; }
     public ItemDrop.ItemData m_item;
     public GameObject m_go;
+    /// <summary>Shows a mark over the cell.</summary>
+    public bool m_marked;
 }
 
 public class InventoryGrid : MonoBehaviour
