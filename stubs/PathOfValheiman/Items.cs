@@ -95,3 +95,31 @@ namespace PassiveTree.Loot
         }
     }
 }
+
+namespace PassiveTree
+{
+    public static class ThrownWeapons
+    {
+        /// <summary>PoV lets axes and knives be thrown (Throw the Axe, knife throws).</summary>
+        public static bool Throws(ItemData item)
+        {
+            string name = item.m_shared.m_name.ToLowerInvariant();
+            return item.m_shared.m_itemType == ItemData.ItemType.OneHandedWeapon && (name.Contains("axe") || name.Contains("knife"));
+        }
+    }
+
+    public static class Upgrades
+    {
+        /// <summary>An item upgraded to a higher quality keeps its PoV data; its item level follows the quality.</summary>
+        private static void CarryOver(Player player, ItemData __state)
+        {
+            if (__state == null || player.GetInventory().ContainsItem(__state)) return;
+            var made = player.GetInventory().GetItemAt(__state.m_gridPos.x, __state.m_gridPos.y);
+            if (made == null || made.m_quality <= __state.m_quality) return;
+            foreach (var kv in __state.m_customData) made.m_customData[kv.Key] = kv.Value;
+            made.m_customData["pt.ilvl"] = made.m_quality.ToString();
+        }
+
+        private static void Remember(ItemData ___m_craftUpgradeItem, out ItemData __state) { __state = ___m_craftUpgradeItem; }
+    }
+}

@@ -30,6 +30,8 @@ namespace PassiveTree
             H.Patch(AccessTools.Method(typeof(Tameable), "SetName"), prefix: new HarmonyMethod(typeof(Companions), "SetNamePrefix"));
             H.Patch(AccessTools.Method(typeof(Tameable), "GetHoverText"), postfix: new HarmonyMethod(typeof(Companions), "HoverPostfix"));
             H.Patch(AccessTools.Method(typeof(Inventory), "FindFreeStackItem"), prefix: new HarmonyMethod(typeof(StackRules), "FreeStackPrefix"));
+            H.Patch(AccessTools.Method(typeof(InventoryGui), "DoCrafting"), prefix: new HarmonyMethod(typeof(Upgrades), "Remember"),
+                postfix: new HarmonyMethod(typeof(Upgrades), "CarryOver"));
             foreach (string belt in new[] { "PT_BeltOfFeasts", "PT_BeltOfDraughts" })
             {
                 Implicits.Register(belt, Implicits.Food, 1, 3);

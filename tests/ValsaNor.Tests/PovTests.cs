@@ -36,7 +36,7 @@ namespace ValsaNor.Tests
             Assert.False(Pins.Note(new Vector3(600, 30, 600), "$pt_halls", new Vector3(600, 5000, 600)));
         }
 
-        private static GameObject Portal()
+        internal static GameObject Portal()
         {
             var prefab = ZNetScene.instance.GetPrefab("portal_wood");
             if (!prefab)
