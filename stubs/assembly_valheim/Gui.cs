@@ -158,6 +158,10 @@ public class InventoryGui : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        gameObject.layer = LayerMask.NameToLayer("UI");
+        var title = new GameObject("Title");
+        title.transform.SetParent(transform, false);
+        title.AddComponent<TMPro.TMP_Text>().font = new TMPro.TMP_FontAsset { name = "Valheim-Norse" };
         var grid = new GameObject("PlayerGrid");
         grid.transform.SetParent(transform, false);
         m_playerGrid = grid.AddComponent<InventoryGrid>();

@@ -19,13 +19,13 @@ namespace ValsaNor.Tests
             "SeneaL UI: PoV cell item check", "SeneaL UI: locked slots after restart", "PoV: modded belt properties",
             "PoV: merge cooked food stacks", "PoV: dungeon vegvisirs mark halls", "TrueFlight: PoV thrown weapons", "PoV: bonus tree points",
             "PoV: lynx_povlevels command", "PoV: rename tamed animals", "PoV: fermented food keeps cook", "Vanilla: births through walls",
-            "WiresForge: keep affixes on failed forging",
+            "WiresForge: keep affixes on failed forging", "SeneaL UI: PoV skill board window",
         };
 
         public StartTests() => World.Start();
 
         [Fact]
-        public void StartBindsEverySettingAndReportsEveryFixOnce()
+        public void StartBindsEverySettingAndAppliesEveryFixOnce()
         {
             Assert.True(Chainloader.PluginInfos[Jotunn.Main.ModGuid].Instance);
             Assert.True(Chainloader.PluginInfos[Plugin.Guid].Instance);
@@ -35,9 +35,8 @@ namespace ValsaNor.Tests
             Assert.Contains("SkillBoardKey = K", cfg);
             var own = World.Log().Where(l => l.Contains(":  ValsaNor] ")).ToArray();
             foreach (string fix in Fixes)
-                Assert.Single(own, l => Regex.IsMatch(l, Regex.Escape("] " + fix + ": ") + "(applied|hooked|disabled|mod not|PoV not|NOT applied|skipped)"));
-            foreach (string fix in new[] { "Carts: hammer removal", "Eggs: no roof needed", "Vanilla: births through walls" })
-                Assert.Contains(own, l => l.EndsWith("] " + fix + ": applied"));
+                Assert.Single(own, l => Regex.IsMatch(l, Regex.Escape("] " + fix + ": ") + "(applied|hooked)"));
+            Assert.DoesNotContain(own, l => l.Contains("NOT applied"));
         }
 
         [Fact]
