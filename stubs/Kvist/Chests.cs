@@ -42,19 +42,18 @@ namespace GreydwarfSorter.Chests
         public static List<Container> Labelled(Vector3 center, float radius) =>
             Object.FindObjectsOfType<Container>().Where(c => ChestLabel.Get(c) != null && Vector3.Distance(c.transform.position, center) <= radius).ToList();
 
-        /// <summary>Chests with this label within radius of center.</summary>
-        public static List<Container> WithLabel(string label, Vector3 center, float radius) =>
-            Labelled(center, radius).Where(c => ChestLabel.Get(c) == label).ToList();
-
         /// <summary>A blacklisted chest is never sorted into or taken from.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsBlacklisted(Container c) => c.GetComponent<ZNetView>().GetZDO().GetBool(BlacklistKey);
 
         public static void SetBlacklisted(Container c, bool on) { c.GetComponent<ZNetView>().GetZDO().Set(BlacklistKey, on); }
 
+        /// <summary>How many of the item the chest can take.</summary>
+        public static int Room(Container c, ItemData item) => ContainerAccess.SpaceFor(c.GetInventory(), item);
+
         /// <summary>The chest can take at least one of the item.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool HasRoom(Container c, ItemData item) => ContainerAccess.SpaceFor(c.GetInventory(), item) > 0;
+        public static bool HasRoom(Container c, ItemData item) => Room(c, item) > 0;
 
         public static bool IsFree(Container c) => ChestLabel.Get(c) == ChestLabel.Free;
         public static bool IsLoot(Container c) => ChestLabel.Get(c) == Loot;

@@ -200,28 +200,8 @@ namespace GreydwarfSorter.Worker
 
         // ---- looking around
 
-        /// <summary>The nearest snow pile to clear.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public SnowDestruction ScanSnow()
+        private Component Nearest(Object[] found, float range)
         {
-            Object[] found = Object.FindObjectsOfType(typeof(SnowDestruction));
-            SnowDestruction best = null;
-            float bestDist = SnowRange;
-            foreach (Object o in found)
-            {
-                var s = o as SnowDestruction;
-                if (!s) continue;
-                float d = Vector3.Distance(transform.position, s.transform.position);
-                if (d < bestDist) { bestDist = d; best = s; }
-            }
-            return best;
-        }
-
-        /// <summary>When stuck: the nearest thing of this kind (a door) within range to use from afar.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public Component UseFromAfar(Type kind, float range)
-        {
-            Object[] found = Object.FindObjectsOfType(kind);
             Component best = null;
             foreach (Object o in found)
             {
@@ -232,6 +212,14 @@ namespace GreydwarfSorter.Worker
             }
             return best;
         }
+
+        /// <summary>The nearest snow pile to clear.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public SnowDestruction ScanSnow() => (SnowDestruction)Nearest(Object.FindObjectsOfType(typeof(SnowDestruction)), SnowRange);
+
+        /// <summary>When stuck: the nearest thing of this kind (a door) within range to use from afar.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Component UseFromAfar(Type kind, float range) => Nearest(Object.FindObjectsOfType(kind), range);
 
         // ---- planting
 

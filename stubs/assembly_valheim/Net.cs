@@ -143,7 +143,6 @@ public class ZNet : MonoBehaviour
     }
 
     public static long GetUID() => instance ? instance.m_sessionID : 0L;
-    public bool IsServer() => m_isServer;
     public bool LocalPlayerIsAdminOrHost() =>
         m_isServer || (Player.m_localPlayer && m_adminList.Contains(Player.m_localPlayer.GetPlayerID().ToString()));
 }

@@ -54,14 +54,6 @@ namespace ValsaNor.Tests
             Assert.Equal(idC, portals.GetKnownPortalById(idB).Target);
         }
 
-        private static ItemData Weapon(string name)
-        {
-            var w = KvistTests.Item(name, 1, maxStack: 1);
-            w.m_shared.m_itemType = ItemData.ItemType.OneHandedWeapon;
-            Me.GetInventory().AddItem(w);
-            return w;
-        }
-
         [Fact]
         public void AimMarkerShowsForWeaponsPovThrows()
         {
@@ -69,7 +61,7 @@ namespace ValsaNor.Tests
             var toss = spear.GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack;
             toss.m_attackProjectile = new GameObject("spear_projectile");
             ObjectDB.instance.m_items.Add(spear);
-            ItemData axe = Weapon("AxeFlint"), club = Weapon("Club");
+            ItemData axe = World.Give("AxeFlint", ItemData.ItemType.OneHandedWeapon), club = World.Give("Club", ItemData.ItemType.OneHandedWeapon);
             try
             {
                 Me.EquipItem(axe);

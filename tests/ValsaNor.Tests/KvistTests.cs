@@ -220,6 +220,9 @@ namespace ValsaNor.Tests
             Assert.True(ai.OfferResort(out var from, out var item, out var to));
             Assert.Same(few, from);
             Assert.Same(most, to);
+            ChestIndex.SetBlacklisted(most, true);
+            Assert.True(ai.OfferResort(out from, out item, out to));
+            Assert.NotSame(most, to);
             Assert.Contains(World.Log(), l => l.EndsWith("Kvist: fast re-sort check: applied (5 checks, neighbour list)"));
         }
 
@@ -252,6 +255,8 @@ namespace ValsaNor.Tests
             Assert.True(FarmIndex.HasSpace(carrot, at + new Vector3(2.1f, 0, 0)));
             Assert.False(FarmIndex.HasSpace(carrot, at + new Vector3(11.4f, 0, 0)));
             Assert.True(FarmIndex.HasSpace(carrot, at + new Vector3(11.6f, 0, 0)));
+            FarmIndex.Reserve(at + new Vector3(20, 0, 0), 1f);
+            Assert.False(FarmIndex.HasSpace(carrot, at + new Vector3(20.5f, 0, 0)));
             Assert.Contains(World.Log(), l => l.EndsWith("Kvist: fast planting spot check: applied"));
         }
 

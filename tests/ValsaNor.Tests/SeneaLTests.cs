@@ -93,18 +93,10 @@ namespace ValsaNor.Tests
             Assert.Equal((true, false), (view.ViewShown, view.VanillaShown));
         }
 
-        private static ItemData Carry(string name)
-        {
-            var item = KvistTests.Item(name, 1, maxStack: 1);
-            item.m_shared.m_itemType = ItemData.ItemType.Utility;
-            Me.GetInventory().AddItem(item);
-            return item;
-        }
-
         [Fact]
         public void WornBeltLanternGetsItsCellOnTheDoll()
         {
-            var lantern = Carry("Lantern");
+            var lantern = World.Give("Lantern", ItemData.ItemType.Utility);
             Equipment.Wear(Me, "belt.lantern", lantern);
             Me.m_customData["pov.open.belt.lantern"] = "1";
             try
@@ -121,7 +113,7 @@ namespace ValsaNor.Tests
         [Fact]
         public void PovCellTakesOnlyItemsItAccepts()
         {
-            ItemData megingjord = Carry("BeltStrength"), wishbone = Carry("Wishbone");
+            ItemData megingjord = World.Give("BeltStrength", ItemData.ItemType.Utility), wishbone = World.Give("Wishbone", ItemData.ItemType.Utility);
             var utility = new Vector2i(4, 0);
             try
             {

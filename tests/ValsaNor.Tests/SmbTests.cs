@@ -15,11 +15,9 @@ namespace ValsaNor.Tests
         private static Player Me => Player.m_localPlayer;
         private static AutoShield Smb => ShieldMeBruh.ShieldMeBruh.AutoShield;
 
-        private ItemData Carry(string name, ItemData.ItemType type, int stack = 1)
+        private ItemData Carry(string name, ItemData.ItemType type)
         {
-            var item = KvistTests.Item(name, stack, maxStack: 10);
-            item.m_shared.m_itemType = type;
-            Me.GetInventory().AddItem(item);
+            var item = World.Give(name, type);
             added.Add(item);
             return item;
         }

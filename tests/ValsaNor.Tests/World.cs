@@ -48,6 +48,15 @@ namespace ValsaNor.Tests
             return buffer.Skip(before).ToArray();
         }
 
+        /// <summary>An item of this prefab and kind, put in the local player's inventory.</summary>
+        public static ItemDrop.ItemData Give(string prefab, ItemDrop.ItemData.ItemType type, int stack = 1)
+        {
+            var item = KvistTests.Item(prefab, stack, maxStack: 10);
+            item.m_shared.m_itemType = type;
+            Player.m_localPlayer.GetInventory().AddItem(item);
+            return item;
+        }
+
         public static GameObject Spawn(string name, Vector3 at, params Type[] components)
         {
             var go = new GameObject(name);
