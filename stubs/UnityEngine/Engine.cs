@@ -219,8 +219,9 @@ namespace UnityEngine
             Time.time += Time.deltaTime;
             Time.frameCount++;
             RunStarts();
+            var live = Live(typeof(MonoBehaviour)).Cast<MonoBehaviour>().ToList();
             foreach (var hook in new[] { "FixedUpdate", "Update", "LateUpdate" })
-                foreach (var b in Live(typeof(MonoBehaviour)).Cast<MonoBehaviour>().ToList())
+                foreach (var b in live)
                     if (b && b.isActiveAndEnabled && b.awoken) Call(b, hook);
             foreach (var co in coroutines.ToList()) Step(co);
             Input.EndFrame();
