@@ -46,12 +46,21 @@ namespace GreydwarfSorter.Worker
         private readonly Dictionary<string, float> _refetchBlockedUntil = new Dictionary<string, float>();
         /// <summary>What Kvist carries.</summary>
         public Inventory Carry = new Inventory("Kvist", 4, 2);
+        /// <summary>Moves chosen in the task passes; Kvist carries them out in his next step.</summary>
+        private readonly List<Func<int>> _chosen = new List<Func<int>>();
 
         /// <summary>Kvist works for the nearest station.</summary>
         private void Awake()
         {
             _station = Object.FindObjectsOfType<SorterStation>()
                 .OrderBy(s => Vector3.Distance(s.transform.position, transform.position)).FirstOrDefault();
+        }
+
+        /// <summary>Kvist's step: the moves chosen since the last step, in the order chosen.</summary>
+        private void Update()
+        {
+            foreach (var move in _chosen) move();
+            _chosen.Clear();
         }
 
         public static int Count(Container c, string prefab)
@@ -78,19 +87,27 @@ namespace GreydwarfSorter.Worker
             return null;
         }
 
-        /// <summary>Puts what Kvist carries away: routed items to their chest, the rest by category.</summary>
+        /// <summary>
+        /// Chooses where what Kvist carries goes: routed items to their chest, the rest by category.
+        /// Returns how many items are to go; his next step claims free chests and puts them in.
+        /// </summary>
         public int OfferSorting()
         {
-            int moved = 0;
+            int chosen = 0;
             foreach (var item in Carry.GetAllItems().ToList())
             {
                 Container to = RoutedTarget(item);
                 var cat = to ? null : ItemClassifier.Classify(item);
                 if (cat != null) to = ChestIndex.FindTarget(cat, item, _station.transform.position, ChestIndex.Radius, transform.position, null);
-                if (cat != null && to && ChestIndex.IsFree(to)) ChestIndex.Claim(to, cat);
-                if (to) moved += ContainerAccess.Move(Carry, ContainerAccess.Open(to), item, to.transform.position, item.m_stack);
+                if (!to) continue;
+                chosen += item.m_stack;
+                _chosen.Add(() =>
+                {
+                    if (cat != null && ChestIndex.IsFree(to)) ChestIndex.Claim(to, cat);
+                    return ContainerAccess.Move(Carry, ContainerAccess.Open(to), item, to.transform.position, item.m_stack);
+                });
             }
-            return moved;
+            return chosen;
         }
 
         /// <summary>A nearby chest of the same label holds more of the item than chest does.</summary>
@@ -131,8 +148,9 @@ namespace GreydwarfSorter.Worker
         public bool ChosenByHand(string task) => _station.HandPicked.Contains(task);
 
         /// <summary>
-        /// The Kilns task: wood goes into the kilns while coal is short of the station's coal stock, or
-        /// always when the player picked the task by hand. True while the task stays on offer.
+        /// The Kilns task: wood is chosen for the kilns while coal is short of the station's coal stock, or
+        /// always when the player picked the task by hand; Kvist's next step puts it in. True while the
+        /// task stays on offer.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool OfferSmelting()
@@ -154,7 +172,8 @@ namespace GreydwarfSorter.Worker
                 if (Count(chest, "Wood") > 0)
                 {
                     var wood = chest.GetInventory().GetAllItems().First(i => ItemClassifier.PrefabName(i) == "Wood");
-                    return ContainerAccess.Move(chest.GetInventory(), kiln.GetInventory(), wood, kiln.transform.position, 1);
+                    _chosen.Add(() => ContainerAccess.Move(chest.GetInventory(), kiln.GetInventory(), wood, kiln.transform.position, 1));
+                    return 1;
                 }
             return 0;
         }

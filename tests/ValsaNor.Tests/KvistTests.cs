@@ -73,6 +73,7 @@ namespace ValsaNor.Tests
             var own = Drawer(at + new Vector3(8, 0, 0), "wood", "Wood");
             ai.Carry.AddItem(Item("Wood", 10));
             Assert.Equal(10, ai.OfferSorting());
+            Engine.Frame();
             Assert.Equal(10, Count(own, "Wood"));
             Assert.Equal(5, Count(chest, "Wood"));
             Assert.Equal(0, unassigned.GetInventory().NrOfItems() + foreign.GetInventory().NrOfItems());
@@ -93,6 +94,7 @@ namespace ValsaNor.Tests
             ai.Carry.AddItem(cooked);
             ai.Carry.AddItem(Item("SwordIron", 1, maxStack: 1));
             ai.OfferSorting();
+            Engine.Frame();
             Assert.Equal(4, Count(chest, "Wood"));
             Assert.Equal(1, Count(rack, "SwordIron"));
             Assert.Equal(0, drawer.GetInventory().NrOfItems() + swordDrawer.GetInventory().NrOfItems());
@@ -112,6 +114,7 @@ namespace ValsaNor.Tests
             Assert.Equal(0, Count(kiln, "Wood"));
             stock.GetInventory().RemoveItem(stock.GetInventory().GetAllItems()[0], 50);
             Assert.True(ai.OfferSmelting());
+            Engine.Frame();
             Assert.Equal(1, Count(kiln, "Wood"));
             Assert.Contains(World.Log(), l => l.EndsWith("Kvist: coal stock: applied (2 sites)"));
         }
@@ -227,18 +230,39 @@ namespace ValsaNor.Tests
         }
 
         [Fact]
-        public void LabelChangedDuringAPassIsSeenNextPass()
+        public void ResortCheckLeavesTheKilnsAndSortingChoicesAsTheyWere()
+        {
+            var at = new Vector3(3200, 0, 0);
+            var ai = Kvist(at, out var station);
+            var kiln = Chest<Container>(at + new Vector3(0, 0, 6), null);
+            station.Chests.Add(Chest<Container>(at + new Vector3(0, 0, 5), null, Item("Wood", 1)));
+            station.Kilns.Add(kiln);
+            station.Kilns.Add(Chest<Container>(at + new Vector3(0, 0, 7), null));
+            station.Set(SorterStation.Num.CoalStock, 30);
+            var near = Chest<Container>(at + new Vector3(3, 0, 0), "ore_coal");
+            Chest<Container>(at + new Vector3(9, 0, 0), "ore_coal", Item("TinOre", 5));
+            ai.Carry.AddItem(Item("TinOre", 50));
+            ai.Carry.AddItem(Item("TinOre", 20));
+            Assert.True(ai.OfferSmelting());
+            Assert.Equal(70, ai.OfferSorting());
+            Engine.Frame();
+            Assert.Equal(1, Count(kiln, "Wood"));
+            Assert.Equal(70, Count(near, "TinOre"));
+        }
+
+        [Fact]
+        public void LabelSetAfterAPassIsSeenNextPass()
         {
             var at = new Vector3(2600, 0, 0);
             var ai = Kvist(at, out _);
             var free = Chest<Container>(at + new Vector3(2, 0, 0), ChestLabel.Free);
-            var second = Item("Wood", 5);
-            second.m_quality = 2;
             ai.Carry.AddItem(Item("Wood", 10));
-            ai.Carry.AddItem(second);
-            Assert.Equal(10, ai.OfferSorting());
+            ai.OfferSorting();
+            Engine.Frame();
             Assert.Equal("wood", ChestLabel.Get(free));
+            ai.Carry.AddItem(Item("Wood", 5));
             Assert.Equal(5, ai.OfferSorting());
+            Engine.Frame();
             Assert.Equal(15, Count(free, "Wood"));
         }
 
@@ -294,6 +318,7 @@ namespace ValsaNor.Tests
             ai.Carry.AddItem(Item("PT_RuneOfInsight", 5));
             ai.Carry.AddItem(warden);
             ai.OfferSorting();
+            Engine.Frame();
             Assert.Equal(32, stock.Copy()["PT_GlyphFire"]);
             Assert.Equal(5, (int)vault.Copy()["PT_RuneOfInsight"].Count);
             Assert.Equal(0, anvil.GetInventory().NrOfItems() + chest.GetInventory().NrOfItems());
