@@ -90,6 +90,8 @@ namespace PassiveTree.Encounters.Halls
                 float dy = Math.Abs(h.y - at.y);
                 if (MaxHeight <= dy) continue;
                 string label = "$pt_halls " + i.ToString() + " (" + h.x.ToString("0") + ", " + h.z.ToString("0") + ")";
+                // The loop body after the height check stays over 127 IL bytes, so that check compiles
+                // to a long ble (the form the dungeon vegvisir fix matches), not ble.s.
                 string seen = label + " seen from " + at.x.ToString("0") + ", " + at.y.ToString("0") + ", " + at.z.ToString("0");
                 if (Pins.Note(h, label, at)) marked++;
                 if (seen.Length == 0) marked--;

@@ -118,7 +118,8 @@ namespace ValsaNor.Tests
             Assert.Equal(1, Count(kiln, "Wood"));
             Assert.Contains(World.Log(), l => l.EndsWith("Kvist: coal stock: applied (2 sites)"));
         }
-            private static string FoodFor(SorterStation station, SorterAI ai, int cloudberries, int barley)
+
+        private static string FoodFor(SorterStation station, SorterAI ai, int cloudberries, int barley)
         {
             var lox = World.Spawn("Lox", station.transform.position, typeof(Character)).GetComponent<Character>();
             var chest = Chest<Container>(station.transform.position, "food", Item("Cloudberry", cloudberries), Item("Barley", barley));
@@ -212,7 +213,8 @@ namespace ValsaNor.Tests
             }
             finally { player.m_customData.Remove("pt.level"); player.m_customData.Remove("pt.nodes"); }
         }
-            [Fact]
+
+        [Fact]
         public void ResortPicksTheChestHoldingTheMost()
         {
             var at = new Vector3(2400, 0, 0);

@@ -71,7 +71,7 @@ namespace ValsaNor.Tests
             using var host = new HostRun(plugins, cfg);
             return host.Finish();
         }
-        }
+    }
 
     /// <summary>
     /// The host program in its own process, with only the named plug-ins in its folder and the given
