@@ -89,7 +89,8 @@ namespace GreydwarfSorter.Worker
 
         /// <summary>
         /// Chooses where what Kvist carries goes: routed items to their chest, the rest by category.
-        /// Returns how many items are to go; his next step claims free chests and puts them in.
+        /// Returns how many items are to go; his next step claims free chests and puts them in, and leaves
+        /// out an item whose free chest another category claimed in that step.
         /// </summary>
         public int OfferSorting()
         {
@@ -104,6 +105,7 @@ namespace GreydwarfSorter.Worker
                 _chosen.Add(() =>
                 {
                     if (cat != null && ChestIndex.IsFree(to)) ChestIndex.Claim(to, cat);
+                    else if (cat != null && ChestLabel.Get(to) != cat.Id && !ChestIndex.IsLoot(to)) return 0;
                     return ContainerAccess.Move(Carry, ContainerAccess.Open(to), item, to.transform.position, item.m_stack);
                 });
             }

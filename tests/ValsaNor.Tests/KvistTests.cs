@@ -258,14 +258,18 @@ namespace ValsaNor.Tests
             var at = new Vector3(2600, 0, 0);
             var ai = Kvist(at, out _);
             var free = Chest<Container>(at + new Vector3(2, 0, 0), ChestLabel.Free);
+            var loot = Chest<Container>(at + new Vector3(8, 0, 0), ChestIndex.Loot);
             ai.Carry.AddItem(Item("Wood", 10));
-            ai.OfferSorting();
+            ai.Carry.AddItem(Item("TrophyDeer", 2));
+            Assert.Equal(12, ai.OfferSorting());
             Engine.Frame();
             Assert.Equal("wood", ChestLabel.Get(free));
             ai.Carry.AddItem(Item("Wood", 5));
-            Assert.Equal(5, ai.OfferSorting());
+            Assert.Equal(7, ai.OfferSorting());
             Engine.Frame();
             Assert.Equal(15, Count(free, "Wood"));
+            Assert.Equal(1, free.GetInventory().NrOfItems());
+            Assert.Equal(2, Count(loot, "TrophyDeer"));
         }
 
         [Fact]
