@@ -234,9 +234,11 @@ namespace ValsaNor
                 // A name not yet stocked starts at 0: 12 stocked plus 5 gives 17.
                 long have; stock.TryGetValue(name, out have);
                 stock[name] = have + n;
-                if ((bool)aCommit.Invoke(store, new object[] { stock, before })) return n;
-                GiveBack(from, it, n);
-                return 0;
+                // The items go back when Commit refuses or throws.
+                bool ok = false;
+                try { ok = (bool)aCommit.Invoke(store, new object[] { stock, before }); }
+                finally { if (!ok) GiveBack(from, it, n); }
+                return ok ? n : 0;
             }
             finally { aBusy.SetValue(store, false); }
         }
@@ -281,14 +283,12 @@ namespace ValsaNor
                 bCount.SetValue(bal, (BigInteger)bCount.GetValue(bal) + n);
                 stock[name] = bal;
                 // m_inUse is cleared only around Commit, and only when it was set; the finally
-                // restores it even when Commit throws.
+                // restores it and gives the items back even when Commit throws.
                 if (adjust) fInUse.SetValue(c, false);
-                bool ok;
+                bool ok = false;
                 try { ok = (bool)rCommit.Invoke(store, new object[] { stock, before, true }); }
-                finally { if (adjust) fInUse.SetValue(c, true); }
-                if (ok) return n;
-                GiveBack(from, it, n);
-                return 0;
+                finally { if (adjust) fInUse.SetValue(c, true); if (!ok) GiveBack(from, it, n); }
+                return ok ? n : 0;
             }
             finally { rBusy.SetValue(store, false); }
         }

@@ -140,11 +140,11 @@ namespace ValsaNor
                 var keepShield = gen.DefineLabel();
                 // The label is attached before InsertRange, so the shifted indexes don't matter.
                 // With Shift held, control jumps from just before the kind check straight to the
-                // left-hand item read.
+                // left-hand item read. Jumps that went to the kind check land on the Shift test.
                 c[select].labels.Add(keepShield);
                 c.InsertRange(typeCheck, new[]
                 {
-                    new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(SmbFix), nameof(ShiftHeld))),
+                    new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(SmbFix), nameof(ShiftHeld))).MoveLabelsFrom(c[typeCheck]),
                     new CodeInstruction(OpCodes.Brtrue, keepShield)
                 });
                 Plugin.Hits[original]++;
@@ -167,10 +167,11 @@ namespace ValsaNor
                         // This assumes the call's three preceding instructions load the receiver,
                         // the item, and one more argument. The copy of the item load is compared
                         // with argument 1. A match jumps to the final ret, so the rest of the
-                        // method after that point is skipped too.
+                        // method after that point is skipped too. Jumps that went to the receiver load
+                        // land on the comparison.
                         c.InsertRange(at - 3, new[]
                         {
-                            new CodeInstruction(callCode.opcode, callCode.operand),   // load the item that call would equip
+                            new CodeInstruction(callCode.opcode, callCode.operand).MoveLabelsFrom(c[at - 3]),   // load the item that call would equip
                             new CodeInstruction(OpCodes.Ldarg_1),
                             new CodeInstruction(OpCodes.Beq, endLabel)          // only when it is the same item
                         });

@@ -78,8 +78,8 @@ namespace ValsaNor
         static void Run(Terminal.ConsoleEventArgs a)
         {
             float seconds = 60, ms = 100;
-            if (a.Length > 1) float.TryParse(a[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out seconds);
-            if (a.Length > 2) float.TryParse(a[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out ms);
+            if (a.Length > 1 && !float.TryParse(a[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out seconds)) seconds = 60;
+            if (a.Length > 2 && !float.TryParse(a[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out ms)) ms = 100;
             // Allowed ranges are 5 to 900 seconds and 20 to 5000 ms.
             seconds = Mathf.Clamp(seconds, 5, 900);
             ms = Mathf.Clamp(ms, 20, 5000);

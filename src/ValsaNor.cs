@@ -46,12 +46,11 @@ namespace ValsaNor
 
         static IEnumerable<CodeInstruction> NoteHeight(IEnumerable<CodeInstruction> ins, MethodBase original)
         {
-            var limit = AccessTools.PropertyGetter(typeof(Mathf), "Infinity");
             foreach (var ci in ins)
             {
                 // Every read of Mathf.Infinity in Note is swapped for Limit(), which also applies
-                // outside a reveal.
-                if (ci.Calls(limit))
+                // outside a reveal. Mathf.Infinity is a constant, so the read is an ldc.r4.
+                if (ci.LoadsConstant(double.PositiveInfinity))
                 {
                     yield return CodeInstruction.Call(typeof(DungeonVegvisirFix), nameof(Limit));
                     Plugin.Hits[original]++;

@@ -38,16 +38,13 @@ namespace ShieldMeBruh.Features
         {
             Player player = Player.m_localPlayer;
             ItemData item = clicked;
-            if (item != null && player != null
-                && item.m_shared.m_itemType == ItemData.ItemType.Shield
-                && item.m_shared.m_itemType != ItemData.ItemType.OneHandedWeapon)
-            {
-                ItemData left = player.m_leftItem;
-                if (SelectedShield == item) { SelectedShield = null; ResetCurrentSheildElement(); return; }
-                ResetCurrentSheildElement();
-                ApplyShieldToElement(element, item, true);
-                if (left == null && player.GetCurrentWeapon() != null) player.EquipItem(item, true);
-            }
+            if (item == null || player == null || item.m_shared.m_itemType != ItemData.ItemType.Shield) return;
+            if (item.m_shared.m_itemType == ItemData.ItemType.OneHandedWeapon) return;
+            ItemData left = player.m_leftItem;
+            if (SelectedShield == item) { SelectedShield = null; ResetCurrentSheildElement(); return; }
+            ResetCurrentSheildElement();
+            ApplyShieldToElement(element, item, true);
+            if (left == null && player.GetCurrentWeapon() != null) player.EquipItem(item, true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -89,10 +86,9 @@ namespace ShieldMeBruh.Patches
             public static void Postfix(Humanoid __instance, ItemData item)
             {
                 ItemData off = global::ShieldMeBruh.ShieldMeBruh.AutoShield.SelectedShield;
-                if (off != null && item != null
-                    && item.m_shared.m_itemType == ItemData.ItemType.OneHandedWeapon
-                    && __instance.m_leftItem != off)
-                    __instance.EquipItem(off, true);
+                if (off == null || item == null || item.m_shared.m_itemType != ItemData.ItemType.OneHandedWeapon
+                    || __instance.m_leftItem == off) return;
+                __instance.EquipItem(off, true);
             }
         }
 

@@ -64,7 +64,7 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public static float Infinity => float.PositiveInfinity;
+        public const float Infinity = float.PositiveInfinity;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static float Max(float a, float b) => a > b ? a : b;
     }
