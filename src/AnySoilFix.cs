@@ -35,7 +35,7 @@ namespace ValsaNor
 
         public static string Apply(Assembly kv)
         {
-            Assembly pov = Chainloader.PluginInfos["treextr.pathofvalheiman"].Instance.GetType().Assembly;
+            Assembly pov = Chainloader.PluginInfos[Plugin.PovGuid].Instance.GetType().Assembly;
             Type anyBiome = pov.GetType("PassiveTree.AnyBiomePlanting", true);
             MethodInfo has = AccessTools.PropertyGetter(anyBiome, "Has")
                 ?? throw new Exception("AnyBiomePlanting.Has missing");

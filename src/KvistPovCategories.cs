@@ -71,7 +71,7 @@ namespace ValsaNor
             {
                 // Any failure here, including a missing plugin, a missing method or a null Slots
                 // result, falls through to ChestFallback.
-                var povAsm = BepInEx.Bootstrap.Chainloader.PluginInfos["treextr.pathofvalheiman"].Instance.GetType().Assembly;
+                var povAsm = BepInEx.Bootstrap.Chainloader.PluginInfos[Plugin.PovGuid].Instance.GetType().Assembly;
                 var chestClass = povAsm.GetType("PassiveTree.RuneChest", throwOnError: true);
                 var slots = chestClass.GetMethod("Slots", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
                     .Invoke(null, null) as IEnumerable;

@@ -32,7 +32,7 @@ namespace ValsaNor
 
         public static string Apply(Assembly kv)
         {
-            return ApplyWith(kv, BepInEx.Bootstrap.Chainloader.PluginInfos["treextr.pathofvalheiman"].Instance.GetType().Assembly);
+            return ApplyWith(kv, BepInEx.Bootstrap.Chainloader.PluginInfos[Plugin.PovGuid].Instance.GetType().Assembly);
         }
 
         internal static string ApplyWith(Assembly kv, Assembly pov)

@@ -200,8 +200,7 @@ namespace ValsaNor
                 // then PovItem returns null.
                 if (mItemIn == null)
                 {
-                    var apiT = ((BepInEx.PluginInfo)BepInEx.Bootstrap.Chainloader.PluginInfos[
-                            "treextr.pathofvalheiman"]).Instance.GetType().Assembly
+                    var apiT = BepInEx.Bootstrap.Chainloader.PluginInfos[Plugin.PovGuid].Instance.GetType().Assembly
                         .GetType("Valheiman.Api.Equipment", true);
                     mItemIn = apiT.GetMethod("ItemIn", new[] { typeof(Player), typeof(string) });
                 }

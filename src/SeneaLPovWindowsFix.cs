@@ -26,7 +26,7 @@ namespace ValsaNor
         {
             // The indexer throws when PoV is not loaded, so Apply fails as a whole instead of
             // half-patching.
-            var pov = Chainloader.PluginInfos["treextr.pathofvalheiman"].Instance.GetType().Assembly;
+            var pov = Chainloader.PluginInfos[Plugin.PovGuid].Instance.GetType().Assembly;
             var open = new List<Func<bool>>();
             var names = new List<string>();
             Add(pov, "PassiveTree.Encounters.HallMaps.HallMapShopWindow", "IsOpen", open, names);

@@ -74,7 +74,7 @@ namespace ValsaNor
                     methods++;
                 }
             }
-            catch { foreach (var m in patched) Plugin.H.Unpatch(m, HarmonyPatchType.Transpiler, "lynx.modfixes"); throw; }
+            catch { foreach (var m in patched) Plugin.H.Unpatch(m, HarmonyPatchType.Transpiler, Plugin.Guid); throw; }
             return "applied (" + methods + " methods, " + total + " changes)";
         }
 

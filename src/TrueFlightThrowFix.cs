@@ -18,7 +18,7 @@ namespace ValsaNor
 
         public static string Apply(Assembly dap)
         {
-            mThrows = Chainloader.PluginInfos["treextr.pathofvalheiman"].Instance.GetType().Assembly
+            mThrows = Chainloader.PluginInfos[Plugin.PovGuid].Instance.GetType().Assembly
                 .GetType("PassiveTree.ThrownWeapons", true)
                 .GetMethod("Throws", Public | NonPublic | Static, null, new[] { typeof(ItemDrop.ItemData) }, null)
                 ?? throw new Exception("PoV ThrownWeapons.Throws missing");

@@ -52,7 +52,7 @@ namespace ValsaNor
         /// </summary>
         public static string Apply(Assembly xp)
         {
-            Assembly pov = Chainloader.PluginInfos["treextr.pathofvalheiman"].Instance.GetType().Assembly;
+            Assembly pov = Chainloader.PluginInfos[Plugin.PovGuid].Instance.GetType().Assembly;
             Type crate = pov.GetType("PassiveTree.ShipCrate", true);
             Type xpMain = xp.GetType("XPortalNetworks.XPortalNetworks", true);
             Type manager = xp.GetType("XPortalNetworks.KnownPortalsManager", true);
