@@ -76,11 +76,11 @@ namespace ValsaNor
             MethodInfo move = Req(AccessTools.Method(acc, "Move", new[] { typeof(Inventory), typeof(Inventory), typeof(ItemDrop.ItemData), typeof(Vector3), typeof(int) }), "ContainerAccess.Move");
             MethodInfo open = Req(AccessTools.Method(acc, "Open", new[] { typeof(Container) }), "ContainerAccess.Open");
             Type me = typeof(KvistPovStores);
-            // Priority 800 runs these prefixes ahead of default-priority (400) ones on the same
+            // Priority.First runs these prefixes ahead of default-priority ones on the same
             // methods.
-            Plugin.H.Patch(hasRoom, prefix: new HarmonyMethod(me, "HasRoom") { priority = 800 });
-            Plugin.H.Patch(space, prefix: new HarmonyMethod(me, "SpaceFor") { priority = 800 });
-            Plugin.H.Patch(move, prefix: new HarmonyMethod(me, "Move") { priority = 800 });
+            Plugin.H.Patch(hasRoom, prefix: new HarmonyMethod(me, "HasRoom") { priority = Priority.First });
+            Plugin.H.Patch(space, prefix: new HarmonyMethod(me, "SpaceFor") { priority = Priority.First });
+            Plugin.H.Patch(move, prefix: new HarmonyMethod(me, "Move") { priority = Priority.First });
             Plugin.H.Patch(open, postfix: new HarmonyMethod(me, "Opened"));
             return "applied";
         }

@@ -10,10 +10,10 @@ namespace ValsaNor
         public static string Apply(Assembly pov)
         {
             ownerId = AccessTools.Method(pov.GetType("PassiveTree.Companions", true), "OwnerId", new[] { typeof(Character) }) ?? throw new Exception("Companions.OwnerId missing");
-            // Priority 800 runs this prefix ahead of prefixes at the default priority of 400.
-            Plugin.H.Patch(AccessTools.Method(typeof(Tameable), "SetName"), prefix: new HarmonyMethod(typeof(RenameFix), nameof(SetNamePrefix)) { priority = 800 });
-            // Priority 0 puts this postfix last, so it sees rows other postfixes appended.
-            Plugin.H.Patch(AccessTools.Method(typeof(Tameable), "GetHoverText"), postfix: new HarmonyMethod(typeof(RenameFix), nameof(HoverPostfix)) { priority = 0 });
+            // Priority.First runs this prefix ahead of prefixes at the default priority.
+            Plugin.H.Patch(AccessTools.Method(typeof(Tameable), "SetName"), prefix: new HarmonyMethod(typeof(RenameFix), nameof(SetNamePrefix)) { priority = Priority.First });
+            // Priority.Last puts this postfix last, so it sees rows other postfixes appended.
+            Plugin.H.Patch(AccessTools.Method(typeof(Tameable), "GetHoverText"), postfix: new HarmonyMethod(typeof(RenameFix), nameof(HoverPostfix)) { priority = Priority.Last });
             return "applied";
         }
         
