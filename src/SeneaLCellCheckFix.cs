@@ -18,16 +18,16 @@ namespace ValsaNor
 
         public static string Apply(Assembly seneal)
         {
-            Type tPouch = seneal.GetType("SeneaLUI.Mods.PovGear", true);
+            Type tGear = seneal.GetType("SeneaLUI.Mods.PovGear", true);
             Type tModel = seneal.GetType("SeneaLUI.Inv.AzuModel", true);
             Type tSlot = seneal.GetType("SeneaLUI.Mods.AzuSlot", true);
             Type tPatches = seneal.GetType("SeneaLUI.Patches.InventoryGuiPatches", true);
 
             mAt = tModel.GetMethod("At", Public | NonPublic | Static, null, new[] { typeof(int), typeof(int) }, null)
                   ?? throw new Exception("AzuModel.At missing");
-            mAccepts = tPouch.GetMethod("Accepts", Public | NonPublic | Static, null, new[] { typeof(Player), typeof(int), typeof(ItemDrop.ItemData) }, null)
+            mAccepts = tGear.GetMethod("Accepts", Public | NonPublic | Static, null, new[] { typeof(Player), typeof(int), typeof(ItemDrop.ItemData) }, null)
                        ?? throw new Exception("PovGear.Accepts missing");
-            mHasCell = tPouch.GetMethod("HasCell", Public | NonPublic | Static, null, new[] { typeof(int) }, null)
+            mHasCell = tGear.GetMethod("HasCell", Public | NonPublic | Static, null, new[] { typeof(int) }, null)
                        ?? throw new Exception("PovGear.HasCell missing");
             fPov = tSlot.GetField("Pov") ?? throw new Exception("AzuSlot.Pov missing");
             fEquip = tSlot.GetField("Equip") ?? throw new Exception("AzuSlot.Equip missing");
@@ -77,11 +77,10 @@ namespace ValsaNor
                 var drag = fDrag.GetValue(__0) as ItemDrop.ItemData;
                 if (drag == null) return true;
 
-                var vec = __2;
-                if (vec == null) return true;
+                if (__2 == null) return true;
 
-                var x = fX.GetValue(vec);
-                var y = fY.GetValue(vec);
+                var x = fX.GetValue(__2);
+                var y = fY.GetValue(__2);
                 var azu = mAt.Invoke(null, new[] { x, y });
                 if (azu == null) return true;
 

@@ -33,28 +33,28 @@ namespace ValsaNor
 
         public static string Apply(Assembly seneal)
         {
-            var pov = seneal.GetType("SeneaLUI.Mods.PovGear", true);
-            fIds = pov.GetField("Ids", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)
+            var gear = seneal.GetType("SeneaLUI.Mods.PovGear", true);
+            fIds = gear.GetField("Ids", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)
                 ?? throw new Exception("PovGear.Ids missing");
             if (fIds.FieldType != typeof(string[])) throw new Exception("PovGear.Ids changed");
-            var av = seneal.GetType("SeneaLUI.Mods.AzuSlot", true);
-            fPov = av.GetField("Pov") ?? throw new Exception("AzuSlot.Pov missing");
-            fClosed = av.GetField("Closed") ?? throw new Exception("AzuSlot.Closed missing");
-            var list = typeof(List<>).MakeGenericType(av);
-            mAdd = pov.GetMethod("Add",
+            var slotType = seneal.GetType("SeneaLUI.Mods.AzuSlot", true);
+            fPov = slotType.GetField("Pov") ?? throw new Exception("AzuSlot.Pov missing");
+            fClosed = slotType.GetField("Closed") ?? throw new Exception("AzuSlot.Closed missing");
+            var list = typeof(List<>).MakeGenericType(slotType);
+            mAdd = gear.GetMethod("Add",
                     BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy, null,
                     new[] { list, list, typeof(int).MakeByRefType(), typeof(Inventory),
                         typeof(int), typeof(string), typeof(bool), typeof(bool),
                         typeof(int), typeof(int) }, null)
                 ?? throw new Exception("PovGear.Add changed");
-            mHasCell = pov.GetMethod("HasCell",
+            mHasCell = gear.GetMethod("HasCell",
                     BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy, null, new[] { typeof(int) }, null)
                 ?? throw new Exception("PovGear.HasCell missing");
-            mIsOpen = pov.GetMethod("IsOpen",
+            mIsOpen = gear.GetMethod("IsOpen",
                     BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy, null,
                     new[] { typeof(Player), typeof(int) }, null)
                 ?? throw new Exception("PovGear.IsOpen missing");
-            var read = pov.GetMethod("Read",
+            var read = gear.GetMethod("Read",
                     BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy, null,
                     new[] { typeof(Player), list, list }, null)
                 ?? throw new Exception("PovGear.Read changed");
@@ -68,7 +68,7 @@ namespace ValsaNor
                 return "skipped (this SeneaL UI already knows the belt lantern)";
             int sites = 0;
             var where = new List<string>();
-            foreach (var m in pov.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy))
+            foreach (var m in gear.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy))
             {
                 if (m.Name == "BindApi" || m.IsAbstract || m.IsGenericMethodDefinition) continue;
                 var body = m.GetMethodBody();
@@ -137,9 +137,9 @@ namespace ValsaNor
             // cached copy is returned, so callers share one array.
             if (!ReferenceEquals(s, src) || ext == null || !Same(s, ext))
             {
-                // 61 is Slot plus one, so index 60 exists. For example, a 40-entry list becomes 61
+                // Slot + 1 entries make index 60 exist. For example, a 40-entry list becomes 61
                 // entries: 40 to 59 are null and 60 holds the lantern.
-                var e = new string[Math.Max(s.Length, 61)];
+                var e = new string[Math.Max(s.Length, Slot + 1)];
                 Array.Copy(s, e, s.Length);
                 // The lantern is added only when the list has a non-null first cell, so an empty
                 // or blank list gets no lantern entry.
