@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace ValsaNor
 {
-    // 2) Cart: the piece on or above the Vagon is made removable again.
+    // Cart: the piece on or above the Vagon is made removable again.
     public static class CartFix
     {
         public static void Removable(Vagon __instance)

@@ -1,6 +1,6 @@
 namespace ValsaNor
 {
-    // 1) EggGrow (vanilla, Eggs): requireUnderRoof = true - roofless nests never hatch.
+    // EggGrow (vanilla, Eggs): requireUnderRoof = true - roofless nests never hatch.
     public static class EggFix
     {
         /// <summary>

@@ -7,8 +7,8 @@ using UnityEngine;
 
 namespace ValsaNor
 {
-    // 3) Battle & Beyond gliders: every glider named in Setting gets Frost: Resistant,
-    //    unless it already has Resistant, Very Resistant or Immune.
+    // Battle & Beyond gliders: every glider named in Setting gets Frost: Resistant,
+    // unless it already has Resistant, Very Resistant or Immune.
     public static class GliderFix
     {
         // comma-separated prefab names; set to "" to turn the fix off:
