@@ -46,7 +46,7 @@ namespace ValsaNor
                 "Biome") ?? throw new Exception("Sapling.Biome missing");
             MethodInfo farmWhyNot = AccessTools.Method(
                 kv.GetType("GreydwarfSorter.Farming.FarmIndex", true), "WhyNot", null, null);
-            MethodInfo workerCanPlant = AccessTools.Method(
+            MethodInfo treeCanPlant = AccessTools.Method(
                 kv.GetType("GreydwarfSorter.Farming.TreeIndex", true), "CanPlant", null, null);
             Type sorter = kv.GetType("GreydwarfSorter.Worker.SorterAI", true);
             MethodInfo plantOne = AccessTools.Method(sorter, "PlantOne", null, null);
@@ -54,7 +54,7 @@ namespace ValsaNor
             int n = 0;
             Plugin.Patch(farmWhyNot, "IgnoreBiome", typeof(AnySoilFix),
                 2, ref n);
-            Plugin.Patch(workerCanPlant, "IgnoreBiome", typeof(AnySoilFix),
+            Plugin.Patch(treeCanPlant, "IgnoreBiome", typeof(AnySoilFix),
                 2, ref n);
             Plugin.Patch(plantOne, "MarkPlanted", typeof(AnySoilFix),
                 1, ref n);

@@ -36,9 +36,9 @@ namespace ValsaNor
         /// <summary>Installs the patches and returns a short status line.</summary>
         public static string Apply(Assembly kv)
         {
-            var SorterAI = kv.GetType("GreydwarfSorter.Worker.SorterAI", true);
+            var sorter = kv.GetType("GreydwarfSorter.Worker.SorterAI", true);
 
-            var count = AccessTools.Method(SorterAI, "Count", new[] { typeof(Container), typeof(string) });
+            var count = AccessTools.Method(sorter, "Count", new[] { typeof(Container), typeof(string) });
             if (count == null || !count.IsStatic || count.ReturnType != typeof(int))
                 throw new Exception("SorterAI.Count changed");
 
@@ -52,7 +52,7 @@ namespace ValsaNor
 
             // A scan depth so a nested offer keeps the outer pass's caches.
             int patched = 0;
-            foreach (var m in SorterAI.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            foreach (var m in sorter.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
                 // This keeps names of "Offer" plus an uppercase letter, such as OfferAll. It skips
                 // "Offer" itself, lowercase continuations and open generic methods.
@@ -64,7 +64,7 @@ namespace ValsaNor
             }
 
             // The Misplaced transpiler stays only when it reports exactly one rewrite; otherwise it is removed again.
-            var mis = AccessTools.Method(SorterAI, "Misplaced");
+            var mis = AccessTools.Method(sorter, "Misplaced");
             bool hasMis = false;
             if (mis != null)
             {
@@ -77,21 +77,21 @@ namespace ValsaNor
 
             // Priority.Last lets other mods' Count prefixes run before this one.
             Plugin.H.Patch(count, new HarmonyMethod(fix, nameof(CountPre)) { priority = Priority.Last }); ++patched;
-            int lb = 0;
+            int readers = 0;
             if (label != null && label.ReturnType == typeof(string))
             {
                 Plugin.H.Patch(label, new HarmonyMethod(fix, nameof(LabelPre)) { priority = Priority.Last }, new HarmonyMethod(fix, nameof(LabelPost)) { priority = Priority.Last });
-                ++lb;
+                ++readers;
             }
             if (blk != null && blk.ReturnType == typeof(bool))
             {
                 Plugin.H.Patch(blk, new HarmonyMethod(fix, nameof(BlackPre)) { priority = Priority.Last }, new HarmonyMethod(fix, nameof(BlackPost)) { priority = Priority.Last });
-                ++lb;
+                ++readers;
             }
 
             // For example, three Offer methods plus Count with both readers patched give "applied
             // (4 checks, neighbour list)".
-            return string.Format("applied ({0} checks{1}{2})", patched, hasMis ? ", neighbour list" : string.Empty, lb < 2 ? ", counts only" : string.Empty);
+            return string.Format("applied ({0} checks{1}{2})", patched, hasMis ? ", neighbour list" : string.Empty, readers < 2 ? ", counts only" : string.Empty);
         }
 
         /// <summary>Near-pass list memo: the same source and predicate return the same list until the task pass ends (see Leave).</summary>

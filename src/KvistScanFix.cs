@@ -100,7 +100,7 @@ namespace ValsaNor
         {
             var m = typeof(UnityEngine.Object).GetMethod("FindObjectsOfType", new Type[] { typeof(Type) });
             foreach (var ci in ins) {
-                if (ci.opcode == OpCodes.Call && ci.operand is MethodInfo && (MethodInfo)ci.operand == m) {
+                if (ci.opcode == OpCodes.Call && ci.operand is MethodInfo mi && mi == m) {
                     // Snow takes no argument, so the Type pushed for FindObjectsOfType(Type) is
                     // popped to keep the stack balanced.
                     Plugin.Hits[original]++;
@@ -137,7 +137,7 @@ namespace ValsaNor
             var m = typeof(UnityEngine.Object).GetMethod("FindObjectsOfType", new Type[] { typeof(Type) });
             foreach (var ci in ins) {
                 // OfType has the same signature, so the call is swapped with no stack change.
-                if (ci.opcode == OpCodes.Call && ci.operand is MethodInfo && (MethodInfo)ci.operand == m)
+                if (ci.opcode == OpCodes.Call && ci.operand is MethodInfo mi && mi == m)
                 {
                     Plugin.Hits[original]++;
                     yield return new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(KvistScanFix), "OfType"));
