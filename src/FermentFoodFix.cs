@@ -14,8 +14,8 @@ namespace ValsaNor
         /// <summary>
         /// If the method is absent this is null, Invoke throws, and MakesFood answers false.
         /// </summary>
-        private static readonly System.Reflection.MethodInfo mConv = AccessTools.Method(typeof(Fermenter), "GetItemConversion", new[] { typeof(int) });
-        private static readonly System.Reflection.MethodInfo mSave = AccessTools.Method(typeof(ItemDrop), "Save");
+        private static readonly MethodInfo mConv = AccessTools.Method(typeof(Fermenter), "GetItemConversion", new[] { typeof(int) });
+        private static readonly MethodInfo mSave = AccessTools.Method(typeof(ItemDrop), "Save");
         private static string captured, pending;
 
         public static string Apply(Assembly pov)
@@ -33,14 +33,14 @@ namespace ValsaNor
 
         private static int Hash(string str)
         {   // stable string hash of the prefab name
-            int num = 5381; int num2 = num;
+            int even = 5381; int odd = even;
             for (int i = 0; i < str.Length; i += 2)
             {
-                num = ((num << 5) + num) ^ str[i];
+                even = ((even << 5) + even) ^ str[i];
                 if (i == str.Length - 1) break;
-                num2 = ((num2 << 5) + num2) ^ str[i + 1];
+                odd = ((odd << 5) + odd) ^ str[i + 1];
             }
-            return num + num2 * 1566083941;
+            return even + odd * 1566083941;
         }
 
         private static ZNetView View(Fermenter f)

@@ -16,7 +16,7 @@ namespace ValsaNor
         // Valheiman.Api.Progression properties, read once in Apply
         private static PropertyInfo pLevel, pFree, pSpent;
         private static ZRoutedRpc registeredOn;
-        private static bool cmd;
+        private static bool cmdRegistered;
 
         public static string Apply(Assembly pov)
         {
@@ -27,8 +27,8 @@ namespace ValsaNor
             if (pLevel == null || pFree == null || pSpent == null) throw new Exception("Valheiman.Api.Progression changed");
             Plugin.H.Patch(AccessTools.Method(typeof(Game), "Start"), postfix: new HarmonyMethod(typeof(PovLevelsCommand), nameof(RegisterRpc)));
             Plugin.H.Patch(AccessTools.Method(typeof(Terminal), "InitTerminal"), postfix: new HarmonyMethod(typeof(PovLevelsCommand), nameof(RegisterCmd)));
-            // Also registered directly, for a terminal that is already initialised. The cmd flag
-            // keeps the InitTerminal postfix from adding it twice.
+            // Also registered directly, for a terminal that is already initialised. The
+            // cmdRegistered flag keeps the InitTerminal postfix from adding it twice.
             RegisterCmd();
             return "applied";
         }
@@ -46,8 +46,8 @@ namespace ValsaNor
 
         public static void RegisterCmd()
         {
-            if (cmd) return;
-            cmd = true;
+            if (cmdRegistered) return;
+            cmdRegistered = true;
             // The command takes effect through its constructor, so the object is not kept.
             new Terminal.ConsoleCommand("lynx_povlevels", "- list every online player's Path of Valheiman level and tree points", Run, false, false, false, false, false, false, null, false, false, false);
         }

@@ -37,8 +37,7 @@ namespace ValsaNor
 
         public static bool SetNamePrefix(Tameable __instance)
         {
-            Character myChar;
-            if (!Plain(__instance, out myChar)) return true;
+            if (!Plain(__instance, out _)) return true;
             // Names are limited to 10 characters.
             if (TextInput.instance != null) TextInput.instance.RequestText(__instance, "$hud_rename", 10);
             // SetName is skipped even when no TextInput exists.
@@ -52,12 +51,11 @@ namespace ValsaNor
         {
             try
             {
-                Character myChar;
-                if (string.IsNullOrEmpty(__result) || !Plain(__instance, out myChar)) return;
-                var fix = Loc("[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] $hud_rename");
+                if (string.IsNullOrEmpty(__result) || !Plain(__instance, out _)) return;
+                var row = Loc("[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] $hud_rename");
                 // The localized row is compared, so a row the game or another patch already shows
                 // is not added twice.
-                if (!__result.Contains(fix)) __result += "\n" + fix;
+                if (!__result.Contains(row)) __result += "\n" + row;
             }
             catch { }
         }

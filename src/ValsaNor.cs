@@ -62,7 +62,7 @@ namespace ValsaNor
 
         static IEnumerable<CodeInstruction> NoHeightCheck(IEnumerable<CodeInstruction> ins, MethodBase original)
         {
-            bool again = false;
+            bool found = false;
 
             foreach (var ci in ins)
             {
@@ -73,7 +73,7 @@ namespace ValsaNor
                     // the first pop.
                     yield return new CodeInstruction(OpCodes.Pop).MoveLabelsFrom(ci);
                     yield return new CodeInstruction(OpCodes.Pop);
-                    again = true;
+                    found = true;
                     Plugin.Hits[original]++;
                     Plugin.Log.LogInfo("HallsVegvisir.Reveal: flat distance only");
                     continue;
@@ -82,7 +82,7 @@ namespace ValsaNor
             }
 
             // A warning only, so Reveal keeps its transpiled body even when no ble matched.
-            if (!again) Plugin.Log.LogWarning("Reveal: height comparison not found");
+            if (!found) Plugin.Log.LogWarning("Reveal: height comparison not found");
 
         }
     }
@@ -91,10 +91,10 @@ namespace ValsaNor
     {
         public static string Apply(Assembly pov)
         {
-            var pos = AccessTools.Method(pov.GetType("PassiveTree.HuginFlight", true), "UpdateOverlay") ?? throw new Exception("UpdateOverlay missing");
+            var update = AccessTools.Method(pov.GetType("PassiveTree.HuginFlight", true), "UpdateOverlay") ?? throw new Exception("UpdateOverlay missing");
 
             int n = 0;
-            Plugin.Patch(pos, "NoOverlay", typeof(HuginFix), 1, ref n);
+            Plugin.Patch(update, "NoOverlay", typeof(HuginFix), 1, ref n);
             
             return "applied";
         }
