@@ -26,7 +26,7 @@ namespace ValsaNor
         /// Every key written into a crate starts with this prefix. UnpackPost uses it to pick the
         /// saved record out of the item's custom data.
         /// </summary>
-        const string K = "lynx.xp."; // custom-data namespace inside crate items
+        const string KeyPrefix = "lynx.xp."; // custom-data namespace inside crate items
 
         /// <summary>
         /// Each of these is stored as an invariant-culture string. Target is stored separately as
@@ -148,14 +148,14 @@ namespace ValsaNor
                 }
                 var values = new Dictionary<string, string>();
                 foreach (string p in Props)
-                    values[K + p] = Convert.ToString(Get(kp, p) ?? string.Empty, CultureInfo.InvariantCulture);
+                    values[KeyPrefix + p] = Convert.ToString(Get(kp, p) ?? string.Empty, CultureInfo.InvariantCulture);
                 // If Target is not a ZDOID the cast throws and nothing is saved for this pack.
                 ZDOID target = (ZDOID)Get(kp, "Target");
                 // Example: a target with UserID 123 and ID 45 is saved as "123:45". ParseId turns
                 // it back.
-                values[K + "Target"] = target.UserID.ToString(CultureInfo.InvariantCulture) + ":"
+                values[KeyPrefix + "Target"] = target.UserID.ToString(CultureInfo.InvariantCulture) + ":"
                     + target.ID.ToString(CultureInfo.InvariantCulture);
-                values[K + "OldId"] = __state.UserID.ToString(CultureInfo.InvariantCulture) + ":"
+                values[KeyPrefix + "OldId"] = __state.UserID.ToString(CultureInfo.InvariantCulture) + ":"
                     + __state.ID.ToString(CultureInfo.InvariantCulture);
                 packing = values;
             }
@@ -175,7 +175,7 @@ namespace ValsaNor
                 return;
             foreach (var pair in packing)
                 __0.m_customData[pair.Key] = pair.Value;
-            Plugin.Log.LogInfo("XPortal crate: saved settings of '" + packing[K + "Name"] + "' into the crate");
+            Plugin.Log.LogInfo("XPortal crate: saved settings of '" + packing[KeyPrefix + "Name"] + "' into the crate");
         }
 
         static void PackPost(bool __result, ZDOID __state)
@@ -202,21 +202,21 @@ namespace ValsaNor
         {
             if (__1?.m_customData == null) return;
             Dictionary<string, string> values = __1.m_customData
-                .Where(kv => kv.Key.StartsWith(K))
+                .Where(kv => kv.Key.StartsWith(KeyPrefix))
                 .ToDictionary(kv => kv.Key, kv => kv.Value);
             // Crates without a saved record fall back to the crate tag, so only the name is
             // restored.
-            if (!values.ContainsKey(K + "Name")
+            if (!values.ContainsKey(KeyPrefix + "Name")
                 && __1.m_customData.TryGetValue("pt.pack.tag", out string tag) && !string.IsNullOrEmpty(tag))
-                values[K + "Name"] = tag;
-            if (!values.ContainsKey(K + "Name")) return;
+                values[KeyPrefix + "Name"] = tag;
+            if (!values.ContainsKey(KeyPrefix + "Name")) return;
             ZDOID id = IdOf(__0);
             if (id.IsNone()) return;
             pending[id] = values;
             // Example: unpacked at Time.time 100, the record expires at 130. A placement reported
             // after that is ignored.
             expires[id] = Time.time + Window;
-            Plugin.Log.LogInfo("XPortal crate: setting up '" + values[K + "Name"] + "'");
+            Plugin.Log.LogInfo("XPortal crate: setting up '" + values[KeyPrefix + "Name"] + "'");
             Plugin.Instance.StartCoroutine(Watch(id, __0.transform.position));
         }
 
@@ -321,12 +321,12 @@ namespace ValsaNor
         {
             if (!pending.TryGetValue(id, out Dictionary<string, string> values)) return false;
             string name = Convert.ToString(Get(kp, "Name") ?? string.Empty);
-            if (name != (values.TryGetValue(K + "Name", out string saved) ? saved : string.Empty))
+            if (name != (values.TryGetValue(KeyPrefix + "Name", out string saved) ? saved : string.Empty))
                 return true;
-            if (values.TryGetValue(K + "IsPrivate", out string isPrivate)
+            if (values.TryGetValue(KeyPrefix + "IsPrivate", out string isPrivate)
                 && Convert.ToString(Get(kp, "IsPrivate")) != isPrivate)
                 return true;
-            if (values.TryGetValue(K + "NetworkOwnerPlayerId", out string owner)
+            if (values.TryGetValue(KeyPrefix + "NetworkOwnerPlayerId", out string owner)
                 && Convert.ToString(Get(kp, "NetworkOwnerPlayerId"), CultureInfo.InvariantCulture) != owner)
                 return true;
             // Reached only when the manager's name already matches the saved one, so this catches
@@ -350,7 +350,7 @@ namespace ValsaNor
                     Plugin.Log.LogWarning("XPortal crate: placed portal not registered yet; settings not restored");
                     return;
                 }
-                Func<string, string> value = key => values.TryGetValue(K + key, out string v) ? v : null;
+                Func<string, string> value = key => values.TryGetValue(KeyPrefix + key, out string v) ? v : null;
                 // Name is set unconditionally because UnpackPost keeps only records that contain
                 // it. Other fields are set only when present and parseable.
                 Set(kp, "Name", value("Name"));
@@ -363,7 +363,7 @@ namespace ValsaNor
                     Set(kp, "NetworkOwnerPlayerId", owner);
                 if (bool.TryParse(value("IsPrivate"), out bool isPrivate))
                     Set(kp, "IsPrivate", isPrivate);
-                ZDOID target = ParseId(values.TryGetValue(K + "Target", out string t) ? t : null);
+                ZDOID target = ParseId(values.TryGetValue(KeyPrefix + "Target", out string t) ? t : null);
                 // The target is kept only while that portal is still known. Otherwise the new
                 // portal keeps its current target.
                 if (!target.IsNone() && Known(target) != null)
@@ -373,10 +373,10 @@ namespace ValsaNor
 
                 // portals that pointed at the packed portal now point at the new one
                 int relinked = 0;
-                ZDOID oldId = ParseId(values.TryGetValue(K + "OldId", out string o) ? o : null);
+                ZDOID oldId = ParseId(values.TryGetValue(KeyPrefix + "OldId", out string o) ? o : null);
                 // Relinking runs once per record. The Relinked marker is set after the first
                 // restore, even when nothing was relinked, so later restores from Watch skip it.
-                if (!oldId.IsNone() && !values.ContainsKey(K + "Relinked"))
+                if (!oldId.IsNone() && !values.ContainsKey(KeyPrefix + "Relinked"))
                 {
                     if (withTarget.Invoke(mgr(), new object[] { oldId }) is IList linked)
                     {
@@ -391,8 +391,8 @@ namespace ValsaNor
                         }
                     }
                 }
-                values[K + "Relinked"] = "1";
-                Plugin.Log.LogInfo("XPortal crate: restored '" + values[K + "Name"] + "'"
+                values[KeyPrefix + "Relinked"] = "1";
+                Plugin.Log.LogInfo("XPortal crate: restored '" + values[KeyPrefix + "Name"] + "'"
                     + (relinked > 0 ? string.Format(", relinked {0} portal(s)", relinked) : string.Empty));
             }
             catch (Exception e)
