@@ -26,7 +26,7 @@ namespace ValsaNor
         {
             var plugin = pov.GetType("PassiveTree.Plugin", true);
             var p = AccessTools.PropertyGetter(plugin, "DebugPointsNow") ?? throw new Exception("Plugin.DebugPointsNow missing");
-            Plugin.H.Patch(p, postfix: new HarmonyMethod(typeof(BonusPointsFix), nameof(Postfix)));
+            Plugin.Harmony.Patch(p, postfix: new HarmonyMethod(typeof(BonusPointsFix), nameof(Postfix)));
             if (ServerEntry != null) ServerEntry.SettingChanged += (s, e) => Plugin.Log.LogInfo("PoV: bonus tree points from server: " + (string.IsNullOrWhiteSpace(ServerEntry.Value) ? "(none)" : ServerEntry.Value));
             var own = string.IsNullOrWhiteSpace(Entry.Value) ? "none" : Entry.Value;
             var srv = string.IsNullOrWhiteSpace(ServerEntry == null ? null : ServerEntry.Value) ? "none" : ServerEntry.Value;

@@ -27,11 +27,11 @@ namespace ValsaNor
                 MethodInfo m = t == null ? null
                     : AccessTools.Method(t, "Unpack", null, null);
                 if (m == null) continue;
-                Plugin.H.Patch(m, postfix: new HarmonyMethod(fix, nameof(Placed)));
+                Plugin.Harmony.Patch(m, postfix: new HarmonyMethod(fix, nameof(Placed)));
                 n++;
             }
             if (n == 0) throw new Exception("crate unpack methods missing");
-            Plugin.H.Patch(
+            Plugin.Harmony.Patch(
                 AccessTools.Method(typeof(Humanoid), "StartAttack",
                     new[] { typeof(Character), typeof(bool) }, null),
                 prefix: new HarmonyMethod(fix, nameof(NoAttack)));

@@ -21,13 +21,13 @@ namespace ValsaNor
         public static string Apply(Assembly pov)
         {
             var t = typeof(Fermenter);
-            Plugin.H.Patch(AccessTools.Method(t, "Awake"), postfix: new HarmonyMethod(typeof(FermentFoodFix), nameof(Awake)));
-            Plugin.H.Patch(AccessTools.Method(t, "AddItem"), new HarmonyMethod(typeof(FermentFoodFix), nameof(AddPre)), new HarmonyMethod(typeof(FermentFoodFix), nameof(AddPost)));
+            Plugin.Harmony.Patch(AccessTools.Method(t, "Awake"), postfix: new HarmonyMethod(typeof(FermentFoodFix), nameof(Awake)));
+            Plugin.Harmony.Patch(AccessTools.Method(t, "AddItem"), new HarmonyMethod(typeof(FermentFoodFix), nameof(AddPre)), new HarmonyMethod(typeof(FermentFoodFix), nameof(AddPost)));
             // SpawnEnd is a finalizer, so pending is cleared even when the spawn method throws.
             // Otherwise it would tag unrelated drops.
             foreach (var spawn in new[] { "DelayedTap", "DropAllItems" })
-                Plugin.H.Patch(AccessTools.Method(t, spawn), new HarmonyMethod(typeof(FermentFoodFix), nameof(SpawnPre)), null, null, new HarmonyMethod(typeof(FermentFoodFix), nameof(SpawnEnd)));
-            Plugin.H.Patch(AccessTools.Method(typeof(ItemDrop), "Awake"), postfix: new HarmonyMethod(typeof(FermentFoodFix), nameof(DropAwake)));
+                Plugin.Harmony.Patch(AccessTools.Method(t, spawn), new HarmonyMethod(typeof(FermentFoodFix), nameof(SpawnPre)), null, null, new HarmonyMethod(typeof(FermentFoodFix), nameof(SpawnEnd)));
+            Plugin.Harmony.Patch(AccessTools.Method(typeof(ItemDrop), "Awake"), postfix: new HarmonyMethod(typeof(FermentFoodFix), nameof(DropAwake)));
             return "applied";
         }
 

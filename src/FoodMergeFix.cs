@@ -37,7 +37,7 @@ namespace ValsaNor
             // When PoV offers its own Bookkeeping rule, it decides which keys are ignored.
             if (book != null) bookkeeping = (Func<string, bool>)Delegate.CreateDelegate(typeof(Func<string, bool>), book);
 
-            Plugin.H.Patch(same, postfix: new HarmonyMethod(typeof(FoodMergeFix), nameof(SamePostfix)));
+            Plugin.Harmony.Patch(same, postfix: new HarmonyMethod(typeof(FoodMergeFix), nameof(SamePostfix)));
             int points = 0;
             // Every overload of the two names that takes an ItemData is patched. The finalizer,
             // unlike a postfix, also runs when the method throws, so depth always comes back down.
@@ -45,7 +45,7 @@ namespace ValsaNor
             {
                 if (m.Name != "AddItem" && m.Name != "MoveItemToThis") continue;
                 if (!m.GetParameters().Any(p => p.ParameterType == typeof(ItemDrop.ItemData))) continue;
-                Plugin.H.Patch(m, prefix: new HarmonyMethod(typeof(FoodMergeFix), nameof(Enter)),
+                Plugin.Harmony.Patch(m, prefix: new HarmonyMethod(typeof(FoodMergeFix), nameof(Enter)),
                     finalizer: new HarmonyMethod(typeof(FoodMergeFix), nameof(Leave)));
                 points++;
             }

@@ -40,7 +40,7 @@ namespace ValsaNor
                 throw new Exception("InventoryGui.m_craftUpgradeItem not found");
             // The prefix runs first, so the snapshot sees the inventory before other prefixes
             // change it. The postfix runs last, after other postfixes have finished.
-            Plugin.H.Patch(doCrafting,
+            Plugin.Harmony.Patch(doCrafting,
                 new HarmonyMethod(typeof(ForgeKeepDataFix), nameof(Pre)) { priority = Priority.First },
                 new HarmonyMethod(typeof(ForgeKeepDataFix), nameof(Post)) { priority = Priority.Last });
             return "applied";

@@ -47,7 +47,7 @@ namespace ValsaNor
             // is patched.
             if (mShow == null || mFit == null || mTick == null || mShown == null || mRoot == null)
                 throw new Exception("GemBoardPanel changed");
-            Plugin.H.Patch(AccessTools.Method(typeof(InventoryGui), "Update"),
+            Plugin.Harmony.Patch(AccessTools.Method(typeof(InventoryGui), "Update"),
                 postfix: new HarmonyMethod(typeof(GemBoardWindow), "Update"));
             return "applied (key " + Key.Value + ")";
         }

@@ -20,7 +20,7 @@ namespace ValsaNor
             graveType = pov.GetType("PassiveTree.Resurrection+Grave", throwOnError: true);
             // InitTerminal can run again later, so Register is hooked there as well as called
             // right away for a terminal that already exists.
-            Plugin.H.Patch(AccessTools.Method(typeof(Terminal), nameof(Terminal.InitTerminal)),
+            Plugin.Harmony.Patch(AccessTools.Method(typeof(Terminal), nameof(Terminal.InitTerminal)),
                 postfix: new HarmonyMethod(typeof(GraveCommand), nameof(Register)));
             Register();
             return "applied";

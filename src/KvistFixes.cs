@@ -63,7 +63,7 @@ namespace ValsaNor
 
             // The HasRoom prefix is applied whether or not drawers go first; only the FindTarget
             // prefix depends on drawersFirst.
-            Plugin.H.Patch(hasRoom, prefix: new HarmonyMethod(typeof(KvistFixes), nameof(HasRoomPrefix)));
+            Plugin.Harmony.Patch(hasRoom, prefix: new HarmonyMethod(typeof(KvistFixes), nameof(HasRoomPrefix)));
             if (drawersFirst)
             {
                 MethodInfo findTarget = AccessTools.Method(idx, "FindTarget") ?? throw new Exception("FindTarget missing");
@@ -83,7 +83,7 @@ namespace ValsaNor
                 catId = AccessTools.Field(kv.GetType("GreydwarfSorter.Categories.Category", true), "Id")
                         ?? throw new Exception("Category.Id missing");
 
-                Plugin.H.Patch(findTarget,
+                Plugin.Harmony.Patch(findTarget,
                     prefix: new HarmonyMethod(typeof(KvistFixes), nameof(DrawerFirst)));
             }
             Plugin.Patch(chooseAccept, "EmptyWithItem", typeof(KvistFixes), 1, ref n);

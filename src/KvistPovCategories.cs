@@ -91,7 +91,7 @@ namespace ValsaNor
             var method = AccessTools.Method(kv.GetType("GreydwarfSorter.Categories.CategoryYaml", throwOnError: true), "Parse",
                 new[] { typeof(string) })
                 ?? throw new Exception("CategoryYaml.Parse missing");
-            Plugin.H.Patch(method, postfix: new HarmonyMethod(typeof(KvistPovCategories), nameof(Add)));
+            Plugin.Harmony.Patch(method, postfix: new HarmonyMethod(typeof(KvistPovCategories), nameof(Add)));
 
             // reload the registry so the patched Parse runs now
             var load = AccessTools.Method(kv.GetType("GreydwarfSorter.Categories.CategoryRegistry", throwOnError: true), "Load");

@@ -78,10 +78,10 @@ namespace ValsaNor
             Type me = typeof(KvistPovStores);
             // Priority.First runs these prefixes ahead of default-priority ones on the same
             // methods.
-            Plugin.H.Patch(hasRoom, prefix: new HarmonyMethod(me, "HasRoom") { priority = Priority.First });
-            Plugin.H.Patch(space, prefix: new HarmonyMethod(me, "SpaceFor") { priority = Priority.First });
-            Plugin.H.Patch(move, prefix: new HarmonyMethod(me, "Move") { priority = Priority.First });
-            Plugin.H.Patch(open, postfix: new HarmonyMethod(me, "Opened"));
+            Plugin.Harmony.Patch(hasRoom, prefix: new HarmonyMethod(me, "HasRoom") { priority = Priority.First });
+            Plugin.Harmony.Patch(space, prefix: new HarmonyMethod(me, "SpaceFor") { priority = Priority.First });
+            Plugin.Harmony.Patch(move, prefix: new HarmonyMethod(me, "Move") { priority = Priority.First });
+            Plugin.Harmony.Patch(open, postfix: new HarmonyMethod(me, "Opened"));
             return "applied";
         }
 

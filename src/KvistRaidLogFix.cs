@@ -15,7 +15,7 @@ namespace ValsaNor
             var pars = m.GetParameters();
             // The signature check ensures the positional __0 binding really is the RandomEvent.
             if (pars.Length != 1 || pars[0].ParameterType != typeof(RandomEvent)) throw new System.Exception("JotunRaidPatch.Postfix changed");
-            Plugin.H.Patch(m, prefix: new HarmonyMethod(typeof(KvistRaidLogFix), "Prefix"));
+            Plugin.Harmony.Patch(m, prefix: new HarmonyMethod(typeof(KvistRaidLogFix), "Prefix"));
             return "applied";
         }
 

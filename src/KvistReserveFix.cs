@@ -68,12 +68,12 @@ namespace ValsaNor
             if (planCalls != 2)
                 throw new Exception("PlanFeeding changed (" + planCalls + " reserve checks)");
 
-            Plugin.H.Patch(plan,
+            Plugin.Harmony.Patch(plan,
                 prefix: new HarmonyMethod(typeof(KvistReserveFix), nameof(PlanPrefix)),
                 transpiler: new HarmonyMethod(typeof(KvistReserveFix), nameof(PlanTranspile)),
                 finalizer: new HarmonyMethod(typeof(KvistReserveFix), nameof(PlanFinalizer)));
-            Plugin.H.Patch(diet, postfix: new HarmonyMethod(typeof(KvistReserveFix), nameof(DietPostfix)));
-            Plugin.H.Patch(startFetch, prefix: new HarmonyMethod(typeof(KvistReserveFix), nameof(FetchPrefix)));
+            Plugin.Harmony.Patch(diet, postfix: new HarmonyMethod(typeof(KvistReserveFix), nameof(DietPostfix)));
+            Plugin.Harmony.Patch(startFetch, prefix: new HarmonyMethod(typeof(KvistReserveFix), nameof(FetchPrefix)));
 
             return "applied (feeding reserve for all food, most plentiful first; reserve on station fetches)";
         }

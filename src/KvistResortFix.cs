@@ -59,7 +59,7 @@ namespace ValsaNor
                 if (m.Name.Length <= 5 || !m.Name.StartsWith("Offer") || !char.IsUpper(m.Name[5]) || m.ContainsGenericParameters) continue;
                 // Leave is a finalizer, so depth still drops when an Offer* method throws. Without
                 // that, depth would stay above zero and later calls would read stale caches.
-                Plugin.H.Patch(m, new HarmonyMethod(fix, nameof(Enter)), null, null, new HarmonyMethod(fix, nameof(Leave)));
+                Plugin.Harmony.Patch(m, new HarmonyMethod(fix, nameof(Enter)), null, null, new HarmonyMethod(fix, nameof(Leave)));
                 ++patched;
             }
 
@@ -70,22 +70,22 @@ namespace ValsaNor
             {
                 // This count is read back right after patching, so it has to start at zero.
                 Plugin.Hits[mis] = 0;
-                Plugin.H.Patch(mis, null, null, transpiler: new HarmonyMethod(fix, nameof(TMisplaced)));
+                Plugin.Harmony.Patch(mis, null, null, transpiler: new HarmonyMethod(fix, nameof(TMisplaced)));
                 hasMis = Plugin.Hits[mis] == 1;
-                if (!hasMis) Plugin.H.Unpatch(mis, HarmonyPatchType.Transpiler, Plugin.H.Id);
+                if (!hasMis) Plugin.Harmony.Unpatch(mis, HarmonyPatchType.Transpiler, Plugin.Harmony.Id);
             }
 
             // Priority.Last lets other mods' Count prefixes run before this one.
-            Plugin.H.Patch(count, new HarmonyMethod(fix, nameof(CountPre)) { priority = Priority.Last }); ++patched;
+            Plugin.Harmony.Patch(count, new HarmonyMethod(fix, nameof(CountPre)) { priority = Priority.Last }); ++patched;
             int readers = 0;
             if (label != null && label.ReturnType == typeof(string))
             {
-                Plugin.H.Patch(label, new HarmonyMethod(fix, nameof(LabelPre)) { priority = Priority.Last }, new HarmonyMethod(fix, nameof(LabelPost)) { priority = Priority.Last });
+                Plugin.Harmony.Patch(label, new HarmonyMethod(fix, nameof(LabelPre)) { priority = Priority.Last }, new HarmonyMethod(fix, nameof(LabelPost)) { priority = Priority.Last });
                 ++readers;
             }
             if (blk != null && blk.ReturnType == typeof(bool))
             {
-                Plugin.H.Patch(blk, new HarmonyMethod(fix, nameof(BlackPre)) { priority = Priority.Last }, new HarmonyMethod(fix, nameof(BlackPost)) { priority = Priority.Last });
+                Plugin.Harmony.Patch(blk, new HarmonyMethod(fix, nameof(BlackPre)) { priority = Priority.Last }, new HarmonyMethod(fix, nameof(BlackPost)) { priority = Priority.Last });
                 ++readers;
             }
 

@@ -95,10 +95,10 @@ namespace ValsaNor
             prefabName = Del<Func<GameObject, string>>(AccessTools.Method(utils, "GetPrefabName", new[] { typeof(GameObject) }), "Utils.GetPrefabName");
 
             var self = typeof(KvistSpaceFix);
-            Plugin.H.Patch(orig, prefix: new HarmonyMethod(self, nameof(HasSpacePre)) { priority = Priority.Last });
+            Plugin.Harmony.Patch(orig, prefix: new HarmonyMethod(self, nameof(HasSpacePre)) { priority = Priority.Last });
             // Every overload named Add marks the snapshot dirty.
             foreach (var m in fi.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(mi => mi.Name == "Add"))
-                Plugin.H.Patch(m, postfix: new HarmonyMethod(self, nameof(Dirty)));
+                Plugin.Harmony.Patch(m, postfix: new HarmonyMethod(self, nameof(Dirty)));
 
             return "applied";
         }

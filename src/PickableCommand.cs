@@ -16,7 +16,7 @@ namespace ValsaNor
         {
             // Re-registers when InitTerminal runs, and the direct call covers a terminal that
             // already exists.
-            Plugin.H.Patch(AccessTools.Method(typeof(Terminal), nameof(Terminal.InitTerminal)),
+            Plugin.Harmony.Patch(AccessTools.Method(typeof(Terminal), nameof(Terminal.InitTerminal)),
                 postfix: new HarmonyMethod(typeof(PickableCommand), nameof(Register)));
             Register();
             Plugin.Log.LogInfo("lynx_removepickables command: applied");

@@ -22,7 +22,7 @@ namespace ValsaNor
         public const string Version = "1.12.15";
 
         internal static ManualLogSource Log;
-        internal static Harmony H;
+        internal static Harmony Harmony;
         internal static Plugin Instance;
         /// <summary>
         /// Patch resets this count before each transpiler runs, and the transpiler adds to it for
@@ -44,7 +44,7 @@ namespace ValsaNor
         {
             Log = Logger;
             // The Harmony id is the plugin GUID; Patch relies on this when it unpatches by Guid.
-            H = new Harmony(Guid);
+            Harmony = new Harmony(Guid);
             Instance = this;
         }
 
@@ -166,9 +166,9 @@ namespace ValsaNor
                     // postfixes, so gliders that other mods add there already exist. Hooking
                     // Player.OnSpawned as well applies the setting again once a character is in
                     // the world.
-                    H.Patch(AccessTools.Method(typeof(ObjectDB), "Awake"),
+                    Harmony.Patch(AccessTools.Method(typeof(ObjectDB), "Awake"),
                         postfix: new HarmonyMethod(typeof(GliderFix), "Apply") { priority = Priority.Last });
-                    H.Patch(AccessTools.Method(typeof(Player), "OnSpawned"),
+                    Harmony.Patch(AccessTools.Method(typeof(Player), "OnSpawned"),
                         postfix: new HarmonyMethod(typeof(GliderFix), "Apply"));
                     Log.LogInfo("Gliders: wolf glider cold: hooked (items are changed once the " +
                                 "game's item list loads)");
@@ -188,7 +188,7 @@ namespace ValsaNor
                 {
                     // AccessTools.Method gives null when the method is absent. The explicit throw
                     // makes the warning name the missing method.
-                    H.Patch(AccessTools.Method(typeof(Vagon), "Awake")
+                    Harmony.Patch(AccessTools.Method(typeof(Vagon), "Awake")
                             ?? throw new Exception("Vagon.Awake missing"),
                         postfix: new HarmonyMethod(typeof(CartFix), "Removable"));
                     Log.LogInfo("Carts: hammer removal: applied");
@@ -206,7 +206,7 @@ namespace ValsaNor
                 {
                     // This is a prefix on EggGrow.Start, so it runs before the egg's own start-up
                     // code.
-                    H.Patch(AccessTools.Method(typeof(EggGrow), "Start")
+                    Harmony.Patch(AccessTools.Method(typeof(EggGrow), "Start")
                             ?? throw new Exception("EggGrow.Start missing"),
                         prefix: new HarmonyMethod(typeof(EggFix), "NoRoof"));
                     Log.LogInfo("Eggs: no roof needed: applied");
@@ -536,10 +536,11 @@ namespace ValsaNor
         {
             if (target == null) throw new Exception("target method missing");
             // The counter is reset before patching because Harmony runs the transpiler during
-            // H.Patch, and the transpiler is expected to add one to Hits[target] for every call
-            // site it rewrites. Reading it straight after the call gives this patch's count only.
+            // Harmony.Patch, and the transpiler is expected to add one to Hits[target] for every
+            // call site it rewrites. Reading it straight after the call gives this patch's count
+            // only.
             Hits[target] = 0;
-            H.Patch(target,
+            Harmony.Patch(target,
                 transpiler: new HarmonyMethod(owner.GetMethod(transpiler,
                     BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)));
             int got;
@@ -549,7 +550,7 @@ namespace ValsaNor
                 // Unpatch by this plugin's Harmony id removes every transpiler LMF has put on the
                 // target, not only the one just added, so the method goes back to the game's code
                 // before the exception is thrown.
-                H.Unpatch(target, HarmonyPatchType.Transpiler, Guid);
+                Harmony.Unpatch(target, HarmonyPatchType.Transpiler, Guid);
                 throw new Exception(target.DeclaringType.Name + "." + target.Name +
                                     " changed (matched " + got + ")");
             }

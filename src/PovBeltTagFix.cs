@@ -39,7 +39,7 @@ namespace ValsaNor
 
             // Build is patched before the cell members below are looked up, so a throw after this
             // line leaves only the tag patch installed.
-            Plugin.H.Patch(build, postfix: new HarmonyMethod(typeof(PovBeltTagFix), nameof(Postfix)));
+            Plugin.Harmony.Patch(build, postfix: new HarmonyMethod(typeof(PovBeltTagFix), nameof(Postfix)));
 
             // third-party belts are never registered - count their cells as food/potion cells
             Type tBelts = pov.GetType("PassiveTree.Belts", true);
@@ -58,14 +58,14 @@ namespace ValsaNor
                               ?? throw new Exception("Belts.FoodCells missing");
             MethodInfo potion = tBelts.GetMethod("PotionCells", Public | NonPublic | Static, null, new[] { typeof(ItemDrop.ItemData) }, null)
                                 ?? throw new Exception("Belts.PotionCells missing");
-            Plugin.H.Patch(food, postfix: new HarmonyMethod(typeof(PovBeltTagFix), nameof(FoodPostfix)));
-            Plugin.H.Patch(potion, postfix: new HarmonyMethod(typeof(PovBeltTagFix), nameof(PotionPostfix)));
+            Plugin.Harmony.Patch(food, postfix: new HarmonyMethod(typeof(PovBeltTagFix), nameof(FoodPostfix)));
+            Plugin.Harmony.Patch(potion, postfix: new HarmonyMethod(typeof(PovBeltTagFix), nameof(PotionPostfix)));
 
             // capacity = food cells, clamped to 0..3
             Type tApi = pov.GetType("PassiveTree.Gear.EquipmentApi", true);
             MethodInfo cap = tApi.GetMethod("Capacity", Public | NonPublic | Static, null, new[] { typeof(ItemDrop.ItemData), typeof(bool) }, null)
                              ?? throw new Exception("EquipmentApi.Capacity changed");
-            Plugin.H.Patch(cap, postfix: new HarmonyMethod(typeof(PovBeltTagFix), nameof(CapacityPostfix)));
+            Plugin.Harmony.Patch(cap, postfix: new HarmonyMethod(typeof(PovBeltTagFix), nameof(CapacityPostfix)));
 
             return "applied (tags, food and potion cells)";
         }

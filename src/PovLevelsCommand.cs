@@ -25,8 +25,8 @@ namespace ValsaNor
             pFree = pr.GetProperty("FreePoints", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
             pSpent = pr.GetProperty("SpentPoints", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
             if (pLevel == null || pFree == null || pSpent == null) throw new Exception("Valheiman.Api.Progression changed");
-            Plugin.H.Patch(AccessTools.Method(typeof(Game), "Start"), postfix: new HarmonyMethod(typeof(PovLevelsCommand), nameof(RegisterRpc)));
-            Plugin.H.Patch(AccessTools.Method(typeof(Terminal), "InitTerminal"), postfix: new HarmonyMethod(typeof(PovLevelsCommand), nameof(RegisterCmd)));
+            Plugin.Harmony.Patch(AccessTools.Method(typeof(Game), "Start"), postfix: new HarmonyMethod(typeof(PovLevelsCommand), nameof(RegisterRpc)));
+            Plugin.Harmony.Patch(AccessTools.Method(typeof(Terminal), "InitTerminal"), postfix: new HarmonyMethod(typeof(PovLevelsCommand), nameof(RegisterCmd)));
             // Also registered directly, for a terminal that is already initialised. The
             // cmdRegistered flag keeps the InitTerminal postfix from adding it twice.
             RegisterCmd();

@@ -11,9 +11,9 @@ namespace ValsaNor
         {
             ownerId = AccessTools.Method(pov.GetType("PassiveTree.Companions", true), "OwnerId", new[] { typeof(Character) }) ?? throw new Exception("Companions.OwnerId missing");
             // Priority.First runs this prefix ahead of prefixes at the default priority.
-            Plugin.H.Patch(AccessTools.Method(typeof(Tameable), "SetName"), prefix: new HarmonyMethod(typeof(RenameFix), nameof(SetNamePrefix)) { priority = Priority.First });
+            Plugin.Harmony.Patch(AccessTools.Method(typeof(Tameable), "SetName"), prefix: new HarmonyMethod(typeof(RenameFix), nameof(SetNamePrefix)) { priority = Priority.First });
             // Priority.Last puts this postfix last, so it sees rows other postfixes appended.
-            Plugin.H.Patch(AccessTools.Method(typeof(Tameable), "GetHoverText"), postfix: new HarmonyMethod(typeof(RenameFix), nameof(HoverPostfix)) { priority = Priority.Last });
+            Plugin.Harmony.Patch(AccessTools.Method(typeof(Tameable), "GetHoverText"), postfix: new HarmonyMethod(typeof(RenameFix), nameof(HoverPostfix)) { priority = Priority.Last });
             return "applied";
         }
         

@@ -52,7 +52,7 @@ namespace ValsaNor
                 throw new Exception("AzuDrop changed");
 
             // Priority.First runs this check before other prefixes on AzuDrop.
-            Plugin.H.Patch(target, prefix: new HarmonyMethod(typeof(SeneaLCellCheckFix), nameof(Prefix)) { priority = Priority.First });
+            Plugin.Harmony.Patch(target, prefix: new HarmonyMethod(typeof(SeneaLCellCheckFix), nameof(Prefix)) { priority = Priority.First });
             return "applied";
         }
 

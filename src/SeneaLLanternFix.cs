@@ -76,7 +76,7 @@ namespace ValsaNor
                 // Only methods whose IL loads Ids are transpiled, so every rewritten method gets
                 // the extended list in place of the original.
                 if (!UsesIds(m)) continue;
-                Plugin.H.Patch(m, transpiler: new HarmonyMethod(
+                Plugin.Harmony.Patch(m, transpiler: new HarmonyMethod(
                     typeof(SeneaLLanternFix), "Transpile"));
                 sites++;
                 where.Add(m.Name);
@@ -84,7 +84,7 @@ namespace ValsaNor
             // Throwing here reports the fix as failed instead of quietly applying only the Read
             // postfix.
             if (sites == 0) throw new Exception("no PovGear method reads Ids");
-            Plugin.H.Patch(read, postfix: new HarmonyMethod(typeof(SeneaLLanternFix), "ReadPostfix"));
+            Plugin.Harmony.Patch(read, postfix: new HarmonyMethod(typeof(SeneaLLanternFix), "ReadPostfix"));
             return "applied (id lookups in " + string.Join(", ", where) + "; doll list)";
         }
 

@@ -20,7 +20,7 @@ namespace ValsaNor
             bypass = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>), p);
             MethodInfo target = AccessTools.Method(typeof(Player), "Load") ?? throw new Exception("Player.Load missing");
             // Priority.Last runs this after other postfixes on Player.Load.
-            Plugin.H.Patch(target, postfix: new HarmonyMethod(typeof(SeneaLLocksFix), "Post") { priority = Priority.Last });
+            Plugin.Harmony.Patch(target, postfix: new HarmonyMethod(typeof(SeneaLLocksFix), "Post") { priority = Priority.Last });
             return "applied";
         }
 

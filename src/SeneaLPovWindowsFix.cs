@@ -47,7 +47,7 @@ namespace ValsaNor
             // instead of throwing each frame.
             if (fApplied.FieldType != typeof(bool) || fForeign.FieldType != typeof(bool)) throw new Exception("CraftView fields changed");
             var tick = cv.GetMethod("Tick", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(bool), typeof(bool) }, null) ?? throw new Exception("CraftView.Tick missing");
-            Plugin.H.Patch(tick, prefix: new HarmonyMethod(typeof(SeneaLPovWindowsFix), nameof(Prefix)));
+            Plugin.Harmony.Patch(tick, prefix: new HarmonyMethod(typeof(SeneaLPovWindowsFix), nameof(Prefix)));
             return "applied (" + string.Join(", ", names) + ")";
         }
 

@@ -68,13 +68,13 @@ namespace ValsaNor
                     // The transpiler increments Hits while Patch runs, so the count is reset first
                     // and read afterwards.
                     Plugin.Hits[m] = 0;
-                    Plugin.H.Patch(m, transpiler: new HarmonyMethod(typeof(SmbFix), nameof(Transpile)));
+                    Plugin.Harmony.Patch(m, transpiler: new HarmonyMethod(typeof(SmbFix), nameof(Transpile)));
                     patched.Add(m);
                     total += Plugin.Hits[m];
                     methods++;
                 }
             }
-            catch { foreach (var m in patched) Plugin.H.Unpatch(m, HarmonyPatchType.Transpiler, Plugin.Guid); throw; }
+            catch { foreach (var m in patched) Plugin.Harmony.Unpatch(m, HarmonyPatchType.Transpiler, Plugin.Guid); throw; }
             return "applied (" + methods + " methods, " + total + " changes)";
         }
 

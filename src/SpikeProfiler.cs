@@ -50,7 +50,7 @@ namespace ValsaNor
         // of a session rather than at game start.
         public static void Apply()
         {
-            Plugin.H.Patch(
+            Plugin.Harmony.Patch(
                 AccessTools.Method(typeof(Terminal), "InitTerminal"),
                 postfix: new HarmonyMethod(typeof(SpikeProfiler), nameof(Register)));
             // Registered now and again after every Terminal.InitTerminal. The registered flag
@@ -124,7 +124,7 @@ namespace ValsaNor
             labels[m] = label;
             try
             {
-                Plugin.H.Patch(m, new HarmonyMethod(typeof(SpikeProfiler), nameof(Pre)), new HarmonyMethod(typeof(SpikeProfiler), nameof(Post)));
+                Plugin.Harmony.Patch(m, new HarmonyMethod(typeof(SpikeProfiler), nameof(Pre)), new HarmonyMethod(typeof(SpikeProfiler), nameof(Post)));
                 patchedCount++;
             }
             catch { labels.Remove(m); }   // abstract, open generics or runtime stubs: not timeable
@@ -168,7 +168,7 @@ namespace ValsaNor
                 {
                     // This mod's own patches are left out, whether found by Harmony id or by
                     // assembly.
-                    if (pt.owner == Plugin.H.Id || pt.PatchMethod == null) continue;
+                    if (pt.owner == Plugin.Harmony.Id || pt.PatchMethod == null) continue;
                     if (pt.PatchMethod.DeclaringType?.Assembly == typeof(SpikeProfiler).Assembly) continue;
                     Timer(pt.PatchMethod, $"{Asm(pt.PatchMethod)}: patch {pt.PatchMethod.DeclaringType?.Name}.{pt.PatchMethod.Name} on {m.DeclaringType?.Name}.{m.Name}");
                 }
@@ -183,7 +183,7 @@ namespace ValsaNor
                 if (m == null) continue;
                 try
                 {
-                    Plugin.H.Patch(m, new HarmonyMethod(typeof(SpikeProfiler), nameof(PreList)), new HarmonyMethod(typeof(SpikeProfiler), nameof(PostList)));
+                    Plugin.Harmony.Patch(m, new HarmonyMethod(typeof(SpikeProfiler), nameof(PreList)), new HarmonyMethod(typeof(SpikeProfiler), nameof(PostList)));
                     patchedCount++;
                 }
                 catch { }

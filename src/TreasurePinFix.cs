@@ -52,7 +52,7 @@ namespace ValsaNor
             MethodInfo fill = win.GetMethod("Fill", Flags, null, Type.EmptyTypes, null)
                 ?? throw new Exception("TreasureMapWindow.Fill missing");
             // A postfix on Fill, so a pin is placed each time the window is filled.
-            Plugin.H.Patch(fill, postfix: new HarmonyMethod(typeof(TreasurePinFix), "Pin"));
+            Plugin.Harmony.Patch(fill, postfix: new HarmonyMethod(typeof(TreasurePinFix), "Pin"));
             return "applied";
         }
 

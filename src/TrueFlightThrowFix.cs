@@ -28,7 +28,7 @@ namespace ValsaNor
                     new[] { typeof(ItemDrop.ItemData), typeof(Attack).MakeByRefType() }, null)
                 ?? throw new Exception("TrySelectEquippedProjectileAttack changed");
 
-            Plugin.H.Patch(core, postfix: new HarmonyMethod(typeof(TrueFlightThrowFix), nameof(Postfix)));
+            Plugin.Harmony.Patch(core, postfix: new HarmonyMethod(typeof(TrueFlightThrowFix), nameof(Postfix)));
             return "applied";
         }
 

@@ -26,7 +26,7 @@ namespace ValsaNor
             var note = AccessTools.Method(pov.GetType("PassiveTree.Encounters.Pins", true), "Note") ?? throw new Exception("Pins.Note missing");
             Plugin.Patch(note, "NoteHeight", typeof(DungeonVegvisirFix), 1, ref n);
 
-            Plugin.H.Patch(reveal, new HarmonyMethod(typeof(DungeonVegvisirFix), nameof(Enter)), null, null,
+            Plugin.Harmony.Patch(reveal, new HarmonyMethod(typeof(DungeonVegvisirFix), nameof(Enter)), null, null,
                 new HarmonyMethod(typeof(DungeonVegvisirFix), nameof(Leave)));
             return "applied (vegvisir and its pin)";
         }
@@ -131,10 +131,10 @@ namespace ValsaNor
                 .GetMethod("Postfix", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                 ?? throw new Exception("HumanoidUnequipItemPatch.Postfix missing");
 
-            Plugin.H.Patch(AccessTools.Method(typeof(Attack), "ConsumeItem"),
+            Plugin.Harmony.Patch(AccessTools.Method(typeof(Attack), "ConsumeItem"),
                 new HarmonyMethod(typeof(SmbThrowFix), nameof(Enter)), null, null,
                 new HarmonyMethod(typeof(SmbThrowFix), nameof(Leave)));
-            Plugin.H.Patch(postfix, new HarmonyMethod(typeof(SmbThrowFix), nameof(Skip)));
+            Plugin.Harmony.Patch(postfix, new HarmonyMethod(typeof(SmbThrowFix), nameof(Skip)));
             return "applied";
         }
 
@@ -169,13 +169,13 @@ namespace ValsaNor
             if (fCur == null || fSel == null || mApply == null || mAuto == null || mGetElem == null)
                 throw new Exception("ShieldMeBruh internals changed");
 
-            Plugin.H.Patch(mApply, null, new HarmonyMethod(typeof(SmbFollowFix), nameof(Marked)));
-            Plugin.H.Patch(AccessTools.Method(af, "OnMiddleClick"),
+            Plugin.Harmony.Patch(mApply, null, new HarmonyMethod(typeof(SmbFollowFix), nameof(Marked)));
+            Plugin.Harmony.Patch(AccessTools.Method(af, "OnMiddleClick"),
                 new HarmonyMethod(typeof(SmbFollowFix), nameof(ClickIn)), null, null,
                 new HarmonyMethod(typeof(SmbFollowFix), nameof(ClickOut)));
-            Plugin.H.Patch(AccessTools.Method(af, "ResetCurrentSheildElement"), null, new HarmonyMethod(typeof(SmbFollowFix), nameof(Reset)));
-            Plugin.H.Patch(AccessTools.Method(typeof(InventoryGrid), "UpdateGui"), null, new HarmonyMethod(typeof(SmbFollowFix), nameof(Check)));
-            Plugin.H.Patch(AccessTools.Method(typeof(Humanoid), "EquipItem"),
+            Plugin.Harmony.Patch(AccessTools.Method(af, "ResetCurrentSheildElement"), null, new HarmonyMethod(typeof(SmbFollowFix), nameof(Reset)));
+            Plugin.Harmony.Patch(AccessTools.Method(typeof(InventoryGrid), "UpdateGui"), null, new HarmonyMethod(typeof(SmbFollowFix), nameof(Check)));
+            Plugin.Harmony.Patch(AccessTools.Method(typeof(Humanoid), "EquipItem"),
                 new HarmonyMethod(typeof(SmbFollowFix), nameof(Check)) { priority = Priority.First });
             return "applied";
         }

@@ -84,22 +84,22 @@ namespace ValsaNor
             Type fix = typeof(XPortalCrateFix);
             // The finalizer clears the packing record whether PackPortal returns or throws, so it
             // is never copied into a crate handed out later.
-            Plugin.H.Patch(pack,
+            Plugin.Harmony.Patch(pack,
                 prefix: new HarmonyMethod(fix, nameof(PackPre)),
                 postfix: new HarmonyMethod(fix, nameof(PackPost)),
                 finalizer: new HarmonyMethod(fix, nameof(PackFin)));
             // Both ways a crate can be handed out are hooked. Tag only acts while a pack is in
             // progress.
-            Plugin.H.Patch(
+            Plugin.Harmony.Patch(
                 AccessTools.Method(typeof(Inventory), "AddItem", new[] { typeof(ItemDrop.ItemData) }, null),
                 prefix: new HarmonyMethod(fix, nameof(Tag)));
-            Plugin.H.Patch(
+            Plugin.Harmony.Patch(
                 AccessTools.Method(typeof(ItemDrop), "DropItem",
                     new[] { typeof(ItemDrop.ItemData), typeof(int), typeof(Vector3), typeof(Quaternion) }, null),
                 prefix: new HarmonyMethod(fix, nameof(Tag)));
-            Plugin.H.Patch(unpack, postfix: new HarmonyMethod(fix, nameof(UnpackPost)));
-            Plugin.H.Patch(placed, postfix: new HarmonyMethod(fix, nameof(PlacedPost)));
-            Plugin.H.Patch(AccessTools.Method(typeof(TextInput), "RequestText", null, null),
+            Plugin.Harmony.Patch(unpack, postfix: new HarmonyMethod(fix, nameof(UnpackPost)));
+            Plugin.Harmony.Patch(placed, postfix: new HarmonyMethod(fix, nameof(PlacedPost)));
+            Plugin.Harmony.Patch(AccessTools.Method(typeof(TextInput), "RequestText", null, null),
                 prefix: new HarmonyMethod(fix, nameof(ReleaseOnEdit)));
             return "applied";
         }
