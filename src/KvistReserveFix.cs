@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using UnityEngine;
-using Debug = System.Diagnostics.Debug;
 using static System.Reflection.BindingFlags;
 
 namespace ValsaNor

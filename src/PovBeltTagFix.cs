@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Bootstrap;
 using UnityEngine;
-using Debug = System.Diagnostics.Debug;
 using static System.Reflection.BindingFlags;
 
 namespace ValsaNor

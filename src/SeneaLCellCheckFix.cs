@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using Debug = System.Diagnostics.Debug;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using static System.Reflection.BindingFlags;

@@ -3,7 +3,6 @@ using HarmonyLib;
 using System;
 using System.Reflection;
 using UnityEngine;
-using Debug = System.Diagnostics.Debug;
 using static System.Reflection.BindingFlags;
 
 namespace ValsaNor
