@@ -278,18 +278,18 @@ namespace ValsaNor
         private static IEnumerable<CodeInstruction> KilnsRespectStock(IEnumerable<CodeInstruction> ins, MethodBase original)
         {
             var c = ins.ToList();
-            int bi = c.FindIndex(x => Plugin.Calls(x, "ChosenByHand"));
-            int fi = c.FindIndex(x => Plugin.Calls(x, "CoalShort"));
+            int byHand = c.FindIndex(x => Plugin.Calls(x, "ChosenByHand"));
+            int coalShort = c.FindIndex(x => Plugin.Calls(x, "CoalShort"));
             // Both calls must store their result straight into a local; otherwise the method is
             // left unchanged.
-            if (bi < 0 || fi < 0 || !Plugin.IsSt(c[bi + 1]) || !Plugin.IsSt(c[fi + 1])) return c;
-            int bq = Plugin.LocalIndex(c[bi + 1]);
-            CodeInstruction store = c[fi + 1];
+            if (byHand < 0 || coalShort < 0 || !Plugin.IsSt(c[byHand + 1]) || !Plugin.IsSt(c[coalShort + 1])) return c;
+            int byHandLocal = Plugin.LocalIndex(c[byHand + 1]);
+            CodeInstruction store = c[coalShort + 1];
             var loads = new List<int>();
-            for (int i = 0; i < c.Count; i++) if (Plugin.IsLd(c[i]) && Plugin.LocalIndex(c[i]) == bq) loads.Add(i);
+            for (int i = 0; i < c.Count; i++) if (Plugin.IsLd(c[i]) && Plugin.LocalIndex(c[i]) == byHandLocal) loads.Add(i);
             // Exactly two reads are required, both after the CoalShort result is stored, so the
             // stored value exists when it is read.
-            if (loads.Count != 2 || loads.Any(u => u < fi + 1)) return c;
+            if (loads.Count != 2 || loads.Any(u => u < coalShort + 1)) return c;
             // Inserting from the last read backwards keeps the earlier indices in the list valid.
             for (int k = loads.Count - 1; k >= 0; k--)
             {

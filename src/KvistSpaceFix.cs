@@ -90,7 +90,7 @@ namespace ValsaNor
             growRadius = Expression.Lambda<Func<object, float>>(Expression.Field(Expression.Convert(p, sap), rad), p).Compile();
             occupied = Del<Func<Vector3, float, bool>>(AccessTools.Method(fi, "Occupied", new[] { typeof(Vector3), typeof(float) }), "FarmIndex.Occupied");
             isBush = Del<Func<string, bool>>(AccessTools.Method(fi, "IsBush", new[] { typeof(string) }), "FarmIndex.IsBush");
-            var utils = (AccessTools.TypeByName("Utils") ?? throw new Exception("Utils missing"));
+            var utils = AccessTools.TypeByName("Utils") ?? throw new Exception("Utils missing");
             distXZ = Del<Func<Vector3, Vector3, float>>(AccessTools.Method(utils, "DistanceXZ", new[] { typeof(Vector3), typeof(Vector3) }), "Utils.DistanceXZ");
             prefabName = Del<Func<GameObject, string>>(AccessTools.Method(utils, "GetPrefabName", new[] { typeof(GameObject) }), "Utils.GetPrefabName");
 
